@@ -2086,7 +2086,7 @@ namespace PlanetFreeze
         /// <summary>
         /// One counter per WakeReason value, indexed by its integer value.
         /// </summary>
-        public readonly int[] Wakes = new int[11];
+        public readonly int[] Wakes = new int[Enum.GetValues(typeof(WakeReason)).Length];
         public string LastWake = "";
         public string LastQuickFail = "";
         public readonly List<WakeDetail> LastWakes = new List<WakeDetail>();

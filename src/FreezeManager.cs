@@ -157,9 +157,9 @@ namespace PlanetFreeze
             Dictionary<int, double[]> prod = new Dictionary<int, double[]>(), flow = new Dictionary<int, double[]>();
             double mHash = 0, rHash = 0, mReq = 0, rReq = 0, levSum = 0, actSum = 0, adaptSum = 0;
             long levMax = 0, levN = 0, act = 0;
-            // Indexed by (int)WakeReason, sized to match the 11-slot Wakes arrays of the
-            // accumulators.
-            int[] wakes = new int[11];
+            // Indexed by (int)WakeReason, sized like the accumulators' Wakes arrays: one slot per
+            // reason.
+            int[] wakes = new int[Enum.GetValues(typeof(WakeReason)).Length];
             List<KeyValuePair<double, string>> worst = new List<KeyValuePair<double, string>>();
             // Per EQ_ITEMS position, [k,0] is the model and [k,1] is reality, both as amounts a
             // minute. equil holds production and equilIn holds consumption.
@@ -221,7 +221,7 @@ namespace PlanetFreeze
                         // 1 - DownTicks / Ticks. For example, 250 down ticks in 1000 give 0.75.
                         frozenB += a.DownTicks;
                         int wSum = 0;
-                        for (int r = 0; r < 11; r++) wSum += a.Wakes[r];
+                        for (int r = 0; r < a.Wakes.Length; r++) wSum += a.Wakes[r];
                         // Lists only the wake reasons with a non-zero count, in enum order, as
                         // "Reason=count".
                         string extra = wSum > 0 ? " (" + string.Join(" ", Enum.GetValues(typeof(WakeReason)).Cast<WakeReason>().Where(reason => a.Wakes[(int)reason] > 0).Select(reason => reason + "=" + a.Wakes[(int)reason])) + ")" : "";
@@ -235,7 +235,7 @@ namespace PlanetFreeze
                     {
                         recv.Add(f.factory?.planetId + " " + SafeName(f.factory) + ": Dyson " + a.Wakes[(int)WakeReason.Dyson] + " in " + a.DysonChecks + " checks, response seen " + a.CoefMin.ToString("0.####") + ".." + a.CoefMax.ToString("0.####") + ", reference now " + a.CoefRef.ToString("0.####") + (a.LastWake.StartsWith(WakeReason.Dyson.ToString()) ? ", last " + a.LastWake : ""));
                     }
-                    for (int r = 0; r < 11; r++) wakes[r] += a.Wakes[r];
+                    for (int r = 0; r < wakes.Length; r++) wakes[r] += a.Wakes[r];
                     // Items below 1% of the biggest real production or flow are left out of the worst comparison.
                     double big = 0;
                     foreach (double v in a.RealProd.Values) big = Math.Max(big, Math.Abs(v));

@@ -74,7 +74,7 @@ namespace PlanetFreeze
         static void AfterSave(bool __result)
         {
             // A failed save writes nothing, and Off mode never writes.
-            if (__result && FreezeManager.Mode != FreezerMode.Off)
+            if (__result && FreezeManager.Mode != FreezeMode.Off)
                 TryWrite(GameMain.gameTick, out _);
         }
 

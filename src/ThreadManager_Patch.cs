@@ -30,7 +30,7 @@ namespace PlanetFreeze
                 switch (currentTask)
                 {
                     case EGameLogicTask.OnFactoryConsumeAssemblerComponents:
-                        if (FreezeManager.Mode != SnapShotMode.Off)
+                        if (FreezeManager.Mode != FreezeMode.Off)
                             FreezeManager.CaptureReceiverRequests();
                         break;
                     case EGameLogicTask.OnStationIdle:
@@ -76,7 +76,7 @@ namespace PlanetFreeze
                 }
             }
 
-            if (FreezeManager.Mode != SnapShotMode.Off)
+            if (FreezeManager.Mode != FreezeMode.Off)
                 FreezeManager.MineFrozenFactories();
 
             // Refresh the batch evaluation order when the factory set has

@@ -49,7 +49,7 @@ namespace PlanetFreeze
         /// </summary>
         public readonly Dictionary<long, double[]> PoolDiag = new Dictionary<long, double[]>();
         public readonly Dictionary<int, double[]> OutsideDiag = new Dictionary<int, double[]>();
-        public readonly int[] Wakes = new int[11];
+        public readonly int[] Wakes = new int[Enum.GetValues(typeof(WakeReason)).Length];
         public string LastWake = "";
 
         /// <summary>

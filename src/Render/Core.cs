@@ -129,7 +129,7 @@ namespace PlanetFreeze.Render
             // Entries are applied in this order. One wrapper can serve several targets: belts and
             // paths share one transpiler, drones and couriers another, and the swarm's DrawModel
             // and DrawPost share a prefix.
-            return new[]
+            return new (MethodBase, string, string)[]
             {
                 (AccessTools.Method(typeof(LogisticShipRenderer), "Update", null, null), "prefix", "ShipUpdatePrefix"),
                 (AccessTools.Method(typeof(LogisticShipRenderer), "Draw", null, null), "transpiler", "ShipDrawTranspiler"),
