@@ -1,8 +1,9 @@
 /*
  * The small galaxy the example host plays: the local planet Home, two remote factory planets
  * Aurora (ore and iron ingots) and Boreas (gears from Aurora's ingots) with steady interstellar
- * supply and demand, a gas giant, a launcher planet Forge with an EM-rail ejector and a silo (its
- * own star's sphere), and the ship-heavy planet Cinder whose stations keep many ships at work.
+ * supply and demand, a gas giant with an orbital collector, a launcher planet Forge with an
+ * EM-rail ejector and a silo (its own star's sphere), and the ship-heavy planet Cinder whose vein
+ * collector stations keep many ships at work.
  */
 using UnityEngine;
 
@@ -67,9 +68,10 @@ namespace PlanetFreeze.Example
             var gSt = Station(g, true, (Items.Ore, 500, ELogisticStorage.Supply));
             gSt.isVeinCollector = true;
             gSt.collectSpeed = 0.05;
-            // Forge: sails and rockets made from gears, launched at its star's sphere.
+            // Forge: sails and rockets made from the gears its miner brings, launched at its star's sphere.
             var f = data.GetOrCreateFactory(forge);
-            var fSt = Station(f, true, (Items.Gear, 200, ELogisticStorage.Demand), (Items.Sail, 100, ELogisticStorage.None), (Items.Rocket, 100, ELogisticStorage.None));
+            var fSt = Station(f, true, (Items.Gear, 200, ELogisticStorage.None), (Items.Sail, 100, ELogisticStorage.None), (Items.Rocket, 100, ELogisticStorage.None));
+            f.factorySystem.NewMiner(fSt.id, Items.Gear, 10);
             Build(f, fSt.id, Recipe(30, (Items.Gear, 1), (Items.Sail, 1)));
             Build(f, fSt.id, Recipe(120, (Items.Gear, 1), (Items.Rocket, 1)));
             f.factorySystem.NewEjector(fSt.id, 1, false, 30);

@@ -452,10 +452,16 @@ public class PowerSystem
         return id;
     }
 
-    /// <summary>Ray receivers ask the sphere for their capacity over their efficiency and generate what it answers.</summary>
+    /// <summary>
+    /// Ray receivers ask the sphere for their capacity over their efficiency and generate what it
+    /// answers; the stations' collectors are refilled with energy.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GameTick(long time)
     {
+        var transport = factory.transport;
+        for (int i = 1; i < transport.stationCursor; i++)
+            if (transport.stationPool[i] != null) transport.stationPool[i].energy = transport.stationPool[i].energyMax;
         var sphere = factory.dysonSphere;
         var keep = 1f - (GameMain.history?.solarEnergyLossRate ?? 0f);
         var stat = GameMain.statistics.production.factoryStatPool[factory.index];

@@ -63,6 +63,9 @@ public class StationComponent
     /// <summary>Ore a vein collector mines per tick, and what it has mined short of a whole item.</summary>
     public double collectSpeed;
     public double collectProgress;
+    /// <summary>Energy for the collector: one a tick of mining, refilled by the factory's power step.</summary>
+    public long energy;
+    public long energyMax = 10;
     public long remoteTicks;
 
     public int StoreOf(int itemId)
@@ -107,7 +110,8 @@ public class StationComponent
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int UpdateVeinCollection(PlanetFactory factory)
     {
-        if (!isVeinCollector || storage.Length == 0) return 0;
+        if (!isVeinCollector || storage.Length == 0 || energy <= 0) return 0;
+        energy--;
         collectProgress += collectSpeed * (GameMain.history?.miningSpeedScale ?? 1f);
         int n = (int)collectProgress;
         if (n <= 0) return 0;
