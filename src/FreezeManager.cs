@@ -648,6 +648,7 @@ namespace PlanetFreeze
                     Log.Warn("PlanetFreeze: PlanetMiner without MineFrozenFactory: frozen planets will not mine");
                     return;
                 }
+                Log.Info("PlanetFreeze: no PlanetMiner loaded: frozen planets will not mine");
         }
 
         /// <summary>
