@@ -55,10 +55,10 @@ namespace PlanetFreeze.Example
             var b = data.GetOrCreateFactory(boreas);
             var bSt = Station(b, true, (Items.Ingot, 200, ELogisticStorage.Demand), (Items.Gear, 1000, ELogisticStorage.Supply));
             Build(b, bSt.id, Recipe(60, (Items.Ingot, 1), (Items.Gear, 1)));
-            // Home, where the player stands: gears become matrices, which a lab researches.
+            // Home, where the player stands: a lab makes gears into matrices, which another lab researches.
             var h = data.GetOrCreateFactory(home);
             var hSt = Station(h, true, (Items.Gear, 100, ELogisticStorage.Demand), (Items.Matrix, 100, ELogisticStorage.None));
-            Build(h, hSt.id, Recipe(60, (Items.Gear, 1), (Items.Matrix, 1)));
+            h.factorySystem.NewLab(hSt.id, false, Recipe(60, (Items.Gear, 1), (Items.Matrix, 1)));
             h.factorySystem.NewLab(hSt.id, true, null);
             data.localPlanet = home;
             data.localStar = sol;

@@ -21,6 +21,7 @@ namespace PlanetFreeze.Example
   load [name]                begin the game again from the save
   build PLANET [STATION]     build an assembler (ingot -> gear) on a planet's station
   goto PLANET                move the player to a planet
+  orbit STAR ORBIT on|off    enable or disable a swarm orbit of a star's Dyson sphere
   stations [PLANET]          print the station stores
   window PLANET STATION      open the station window; 'window close' closes it
   report | shadow | options | render     print the plug-in's reports
@@ -77,6 +78,12 @@ namespace PlanetFreeze.Example
                     data.localStar = p.star;
                     p.loaded = true;
                     return "the player is on " + p.displayName;
+                }
+                case "orbit":
+                {
+                    var sphere = data.dysonSpheres[data.galaxy.stars.First(s => s.name == w[1] || s.id.ToString() == w[1]).index];
+                    sphere.swarm.orbits[int.Parse(w[2])].enabled = w[3] == "on";
+                    return "orbit " + w[2] + " of " + sphere.starData.name + " " + w[3] + "; sails " + sphere.swarm.sailCount;
                 }
                 case "stations":
                     return string.Join("\n", data.factories.Take(data.factoryCount)

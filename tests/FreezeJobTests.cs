@@ -100,6 +100,22 @@ namespace PlanetFreeze.Tests
         }
 
         [Fact]
+        public void TheLocalPlanetsLabOutputReachesItsStationWhenFactoriesAreLeftOut()
+        {
+            Host.NewGame();
+            Host.Run(300);
+            var home = Host.Manager("Home");
+            Assert.NotEqual(home.factory, GameMain.logic.factories[GameMain.logic.localFactoryPos]);
+            var stat = GameMain.statistics.production.factoryStatPool[home.Index];
+            var hash = stat.hashTotal;
+            Host.Run(600);
+            Assert.Equal(0, home.factory.factorySystem.labPool[1].produced);
+            // Boreas's gears come one in two seconds: seven matrices, each researched.
+            Assert.InRange(stat.productPool[stat.productIndices[Items.Matrix]].produced, 6, 8);
+            Assert.True(stat.hashTotal - hash >= 240);
+        }
+
+        [Fact]
         public void ListedModeAndExcludedPlanetsKeepTheOthersNormal()
         {
             Host.NewGame(FreezeMode.Listed, "103, 202");
