@@ -675,7 +675,7 @@ namespace PlanetFreeze
             if (!WindowsStable(new[] { avg, Current }, Opt.AbsTol, QuickNoisy ? Opt.NoisyRelTol : Opt.RelTol, Opt.PlanetRelTol, out why, LastWorst))
                 return false;
             string rising;
-            if (StillRising(new[] { QuickAverage(QuickRef), Current }, Opt.TrendTol, Opt.AbsTol, StatItems, out rising, QuickHashExempt))
+            if (StillRising(new[] { QuickAverage(QuickRef), Current }, Opt.TrendTol, Opt.AbsTol, StatItemIds ?? StatItems, out rising, QuickHashExempt))
             {
                 why = rising;
                 return false;
@@ -829,7 +829,7 @@ namespace PlanetFreeze
             // then balanced when the balance gate is on.
             bool stable = WindowsStable(Recent, Opt.AbsTol, Opt.RelTol, Opt.PlanetRelTol, out unstable, LastWorst);
             string rising;
-            if (stable && StillRising(Recent, Opt.TrendTol, Opt.AbsTol, StatItems, out rising))
+            if (stable && StillRising(Recent, Opt.TrendTol, Opt.AbsTol, StatItemIds ?? StatItems, out rising))
             {
                 stable = false;
                 unstable = rising;
@@ -855,7 +855,7 @@ namespace PlanetFreeze
             // strict-tolerance reason.
             if (Opt.NoisyRelTol > Opt.RelTol && WindowMult >= Opt.MaxWindowMult
                 && WindowsStable(Recent, Opt.AbsTol, Opt.NoisyRelTol, Opt.PlanetRelTol, out noisy, null)
-                && !StillRising(Recent, Opt.TrendTol, Opt.AbsTol, StatItems, out trend)
+                && !StillRising(Recent, Opt.TrendTol, Opt.AbsTol, StatItemIds ?? StatItems, out trend)
                 && WindowsBalanced(Recent, out trend))
             {
                 NoisyFreeze = true;

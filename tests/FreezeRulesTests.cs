@@ -185,6 +185,11 @@ namespace PlanetFreeze.Tests
             Assert.False(Window(ramp, hash: 1100));
             Assert.StartsWith("still rising: hash 60000 -> 66000", ramp.LastUnstable);
             Assert.Equal(1, ramp.TrendRefusals);
+            // A product's ramp is named by its item, read from the measured statistics.
+            var product = NewCore(opt);
+            Window(product, made: 1000);
+            Assert.False(Window(product, made: 1100));
+            Assert.StartsWith("still rising: made " + Made, product.LastUnstable);
 
             // A series that falls anywhere is no ramp, though 60000 -> 63000 ends beyond TrendTol.
             var dip = NewCore(new FreezeOptions { WindowTicks = 60, StableWindows = 3, LowFlowPerMin = 0 });
