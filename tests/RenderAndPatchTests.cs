@@ -1,5 +1,5 @@
 /*
- * Issue 5: the station window's delta tip (UIstation, UItooltip), the belt stack check, the
+ * The station window's delta tip (UIstation, UItooltip), the belt stack check, the
  * bullet pool trim, the sphere power recalculation throttle, and the render part: its settings
  * and code check as the plug-in starts it, and Core's ship selection, draw redirection, pool
  * upload trimming, shadow wrappers and lazy sphere ticks, called directly on stand-in objects.
