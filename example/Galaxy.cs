@@ -2,8 +2,8 @@
  * The small galaxy the example host plays: the local planet Home, two remote factory planets
  * Aurora (ore and iron ingots) and Boreas (gears from Aurora's ingots) with steady interstellar
  * supply and demand, a gas giant with an orbital collector, a launcher planet Forge with an
- * EM-rail ejector and a silo (its own star's sphere), and the ship-heavy planet Cinder whose vein
- * collector stations keep many ships at work.
+ * EM-rail ejector and a silo (its own star's sphere), the ship-heavy planet Cinder whose vein
+ * collector stations keep many ships at work, and Helios with ray receivers on Sol's sphere.
  */
 using UnityEngine;
 
@@ -36,6 +36,7 @@ namespace PlanetFreeze.Example
             var gaia = data.galaxy.AddPlanet(sol, "Gaia", EPlanetType.Gas, new VectorLF3(8e4, 0, 0));
             var forge = data.galaxy.AddPlanet(vega, "Forge", EPlanetType.Vocano, new VectorLF3(3e4, 0, 0));
             var cinder = data.galaxy.AddPlanet(vega, "Cinder", EPlanetType.Desert, new VectorLF3(5e4, 0, 0));
+            var helios = data.galaxy.AddPlanet(sol, "Helios", EPlanetType.Desert, new VectorLF3(1e4, 0, 0));
             foreach (var star in data.galaxy.stars)
             {
                 var sphere = new DysonSphere(data, star);
@@ -87,6 +88,13 @@ namespace PlanetFreeze.Example
                 st.workShipCount = 80;
             }
             Build(c, 1, Recipe(60, (Items.Ore, 1), (Items.Ingot, 1)));
+            // Helios: ray receivers draw on Sol's sphere beside a smelter that keeps its ingots.
+            var r = data.GetOrCreateFactory(helios);
+            var rSt = Station(r, true, (Items.Ore, 1000, ELogisticStorage.None), (Items.Ingot, 1000, ELogisticStorage.None));
+            r.factorySystem.NewMiner(rSt.id, Items.Ore, 30);
+            Build(r, rSt.id, Recipe(60, (Items.Ore, 2), (Items.Ingot, 1)));
+            r.powerSystem.NewReceiver(1000);
+            r.powerSystem.NewReceiver(1000);
 
             GameMain.Begin();
             return data;

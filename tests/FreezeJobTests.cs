@@ -127,6 +127,31 @@ namespace PlanetFreeze.Tests
             Assert.Equal(FactoryMode.Normal, Host.Manager("Cinder").Mode);
             Assert.Equal("in FreezeExcludePlanets", Host.Manager("Cinder").NotCandidateReason);
             Assert.Equal(FactoryMode.Normal, Host.Manager("Gaia").Mode);
+            FreezeManager.SetMode("Off");
+            Host.Run(1);
+            Assert.Equal(FactoryMode.Normal, Host.Manager("Boreas").Mode);
+            Assert.Equal(1, Host.Manager("Boreas").Wakes[(int)WakeReason.Config]);
+        }
+
+        [Fact]
+        public void AFrozenReceiverFactoryKeepsItsMeasuredRequestOnTheSphere()
+        {
+            var data = Host.NewGame();
+            var helios = Host.Manager("Helios");
+            Host.Run(300);
+            Assert.Equal(FactoryMode.Normal, helios.Mode);
+            Assert.StartsWith("ray receivers", helios.NotCandidateReason);
+            // Two receivers of 1000 at an efficiency of 0.7 ask the sphere for 2857 a tick.
+            var asked = data.dysonSpheres[0].energyReqCurrentTick;
+            Assert.InRange(asked, 2856, 2858);
+
+            FreezeManager.SetOption("RayReceivers", 1);
+            Host.Run(300);
+            Assert.Equal(FactoryMode.Frozen, helios.Mode);
+            Assert.True(helios.HasReceivers);
+            Host.Run(61);
+            Assert.InRange(data.dysonSpheres[0].energyReqCurrentTick, asked - 1, asked + 1);
+            FreezeManager.SetOption("RayReceivers", 0);
         }
 
         [Fact]

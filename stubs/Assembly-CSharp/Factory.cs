@@ -453,8 +453,8 @@ public class PowerSystem
     }
 
     /// <summary>
-    /// Ray receivers ask the sphere for their capacity over their efficiency and generate what it
-    /// answers; the stations' collectors are refilled with energy.
+    /// Ray receivers ask the sphere for their capacity over their efficiency and generate the share
+    /// of their capacity that it answered; the stations' collectors are refilled with energy.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GameTick(long time)
@@ -469,9 +469,10 @@ public class PowerSystem
         {
             ref var g = ref genPool[i];
             if (g.id != i || !g.gamma) continue;
-            g.capacityCurrentTick = sphere != null ? (long)(g.capacity * Math.Min(1.0, sphere.energyRespCoef)) : 0;
-            if (sphere != null) sphere.energyReqCurrentTick += (long)(g.capacity / g.EtaCurrent_Gamma(keep));
-            stat.powerGenRegister += g.capacityCurrentTick;
+            g.capacityCurrentTick = sphere != null ? g.capacity : 0;
+            if (sphere == null) continue;
+            sphere.energyReqCurrentTick += (long)(g.capacityCurrentTick / g.EtaCurrent_Gamma(keep) + 0.5);
+            stat.powerGenRegister += (long)(g.capacityCurrentTick * Math.Min(1.0, sphere.energyRespCoef));
         }
     }
 }
