@@ -29,10 +29,7 @@ namespace PlanetFreeze
         }
 
         [HarmonyPostfix, HarmonyPatch(typeof(GameLogic), nameof(GameLogic.PowerSystemGameTick))]
-        private static void AfterPowerSystems()
-        {
-            if (FreezeManager.Mode != FreezeMode.Off) FreezeManager.AddFrozenDysonRequests();
-        }
+        private static void AfterPowerSystems() => MainManager.AfterPowerSystems();
 
         [HarmonyPostfix, HarmonyPatch(typeof(GameLogic), nameof(GameLogic.DysonSphereGameTick))]
         private static void AfterSpheres() => MainManager.AfterSpheres();

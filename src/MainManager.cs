@@ -1,9 +1,10 @@
 /*
  * Holds one FactoryManager per game factory, by factory index and by planet id, and drives them
  * each tick from the hooks in GameTick_Patch: at frame begin it restores a pending state file,
- * refreshes the history signatures and combat holds, lets every manager decide its mode, and
- * leaves in GameLogic.factories only the factories the game simulates this tick; after the
- * spheres it replays launches and ends the station tick; at the statistics tick it measures,
+ * refreshes the history signatures and combat holds, checks the frozen receivers' sphere drift,
+ * lets every manager decide its mode, and leaves in GameLogic.factories only the factories the
+ * game simulates this tick; after the power step it adds the Dyson requests of the factories not
+ * simulated; after the spheres it replays launches and ends the station tick; at the statistics tick it measures,
  * replays or shadows each factory's statistics.
  */
 using System.Collections.Generic;
@@ -62,9 +63,10 @@ namespace PlanetFreeze
             foreach (var fm in Factories)
             {
                 var isLocal = fm.factory == local;
+                if (fm.Mode == FactoryMode.Frozen) fm.FrozenDysonCheck(time);
                 if (FreezeManager.Mode == FreezeMode.Off) fm.LeaveFreezeForOff(time);
                 else fm.DecideMode(time, isLocal);
-                if (fm.Mode == FactoryMode.Normal) fm.TicksNormal++;
+                if (fm.Mode == FactoryMode.Normal || fm.Mode == FactoryMode.Shadow) fm.TicksNormal++;
                 else if (fm.Mode == FactoryMode.Measuring) fm.TicksMeasuring++;
                 else fm.TicksFrozen++;
                 var period = fm.Mode == FactoryMode.Normal ? UpdatePeriod : fm.Mode == FactoryMode.Measuring ? fm.SlowPeriod : 1;
@@ -76,6 +78,15 @@ namespace PlanetFreeze
                 if (fm.IsActive) fm.DysonBeforeTick();
             }
             logic.factoryCount = active;
+        }
+
+        /// <summary>After the power step: the frozen factories' requests, and each idle factory's request of its last active tick.</summary>
+        internal static void AfterPowerSystems()
+        {
+            if (FreezeManager.Mode != FreezeMode.Off) FreezeManager.AddFrozenDysonRequests();
+            foreach (var fm in Factories)
+                if (!fm.IsActive && fm.Mode != FactoryMode.Frozen && fm.factory.dysonSphere != null)
+                    fm.factory.dysonSphere.energyReqCurrentTick += fm.EnergyReqCurrentTick;
         }
 
         internal static void AfterSpheres()

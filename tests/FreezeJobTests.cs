@@ -151,6 +151,13 @@ namespace PlanetFreeze.Tests
             Assert.True(helios.HasReceivers);
             Host.Run(61);
             Assert.InRange(data.dysonSpheres[0].energyReqCurrentTick, asked - 1, asked + 1);
+
+            // Sails reach Sol's sphere: its response drifts from the frozen one and Helios wakes.
+            data.dysonSpheres[0].swarm.sailCount = 100;
+            data.dysonSpheres[0].needRecalculatePower = true;
+            Host.Run(61);
+            Assert.Equal(1, helios.Wakes[(int)WakeReason.Dyson]);
+            Assert.Equal(FactoryMode.Measuring, helios.Mode);
             FreezeManager.SetOption("RayReceivers", 0);
         }
 
@@ -209,6 +216,7 @@ namespace PlanetFreeze.Tests
             Host.Run(30);
             Assert.NotEqual(time, aurora.factory.factorySystem.assemblerPool[1].time);
             Assert.True(aurora.ShadowAccs['E'].Ticks > 0 && aurora.ShadowAccs['G'].Ticks > 0);
+            Assert.Equal(0, aurora.TicksFrozen);
             var report = FreezeManager.ShadowReport();
             Assert.Contains("== variant E", report);
             Assert.Contains("== variant G", report);

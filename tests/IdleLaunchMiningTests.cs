@@ -36,14 +36,22 @@ namespace PlanetFreeze.Tests
             var held = RunFreezeOff(3, 1800);
             var aurora = Host.Manager("Aurora");
             int active = 0;
+            // Sol's sphere makes 2000 a tick; Helios' receivers ask it for 2857 on idle ticks too,
+            // before its energy tick answers them.
+            var sol = GameMain.data.dysonSpheres[0];
+            sol.swarm.sailCount = 10;
+            sol.needRecalculatePower = true;
+            var solResponses = new System.Collections.Generic.HashSet<double>();
             for (int i = 0; i < 6; i++)
             {
                 Host.Run(1);
                 if (aurora.IsActive) active++;
+                solResponses.Add(Math.Round(sol.energyRespCoef, 3));
                 Assert.True(Host.Manager("Home").IsActive && Host.Manager("Gaia").IsActive);
                 Assert.Equal(aurora.IsActive, GameMain.logic.factories.Take(GameMain.logic.factoryCount).Contains(aurora.factory));
             }
             Assert.Equal(2, active);
+            Assert.Equal(0.7, solResponses.Single());
             Assert.Equal(Host.Manager("Home").Index, MainManager.FocusFactoryIndex);
             // The held station changes and the replayed launches keep the full rate.
             Assert.InRange(held.ingots, full.ingots - 3, full.ingots + 3);
