@@ -31,9 +31,9 @@ namespace PlanetFreeze.Example
         public static int Main(string[] args)
         {
             var config = args.Length > 1 && args[0] == "--config" ? args[1] : Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-            if (args.Contains("--planetminer")) Assembly.Load("PlanetMiner");
             Paths.ConfigPath = config;
             Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+            if (args.Contains("--planetminer")) Chainloader.LoadPlugins(Assembly.Load("PlanetMiner"));
             DemoGalaxy.Build();
             Console.WriteLine(Help);
             string line;

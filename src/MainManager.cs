@@ -2,10 +2,11 @@
  * Holds one FactoryManager per game factory, by factory index and by planet id, and drives them
  * each tick from the hooks in GameTick_Patch: at frame begin it restores a pending state file,
  * refreshes the history signatures and combat holds, checks the frozen receivers' sphere drift,
- * lets every manager decide its mode, and leaves in GameLogic.factories only the factories the
- * game simulates this tick; after the power step it adds the Dyson requests of the factories not
- * simulated; after the spheres it replays launches and ends the station tick; at the statistics tick it measures,
- * replays or shadows each factory's statistics.
+ * lets every manager decide its mode, fills the frozen factories' statistics, and leaves in
+ * GameLogic.factories only the factories the game simulates this tick; after the power step it
+ * adds the Dyson requests of the factories not simulated; after the spheres it replays launches
+ * and ends the station tick; at the statistics tick it measures or shadows each factory's
+ * statistics.
  */
 using System.Collections.Generic;
 
@@ -76,6 +77,9 @@ namespace PlanetFreeze
                 if (fm.IsActive) logic.factories[active++] = fm.factory;
                 fm.StationBeforeTick();
                 if (fm.IsActive) fm.DysonBeforeTick();
+                // A frozen factory's statistics are filled before the tick, so that what the
+                // PlanetMiner mod mines for it this tick adds to them.
+                else if (fm.Mode == FactoryMode.Frozen) fm.FrozenPrepareStats(GameMain.statistics.production.factoryStatPool[fm.Index]);
             }
             logic.factoryCount = active;
         }
@@ -107,7 +111,6 @@ namespace PlanetFreeze
             {
                 var stat = pool[fm.Index];
                 if (fm.Mode == FactoryMode.Measuring) fm.MeasureEnd(stat, !fm.IsActive);
-                else if (fm.Mode == FactoryMode.Frozen) fm.FrozenPrepareStats(stat);
                 else if (fm.Mode == FactoryMode.Shadow) fm.ShadowEnd(stat);
             }
         }

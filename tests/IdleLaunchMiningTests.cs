@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BepInEx.Bootstrap;
 using PlanetFreeze.Example;
 using Xunit;
 
@@ -121,6 +122,25 @@ namespace PlanetFreeze.Tests
             Assert.InRange(Host.Station("Cinder", 2).CountOf(Items.Ore) - ore, 115, 125);
         }
 
+        /// <summary>What the planet and Helios make and use, and their ore stores' change, over the ticks.</summary>
+        private static (long oreMade, long oreUsed, long ingotsMade, long oreStored) Rates(string planet, int ticks,
+            out (long oreMade, long oreUsed, long ingotsMade, long oreStored) helios)
+        {
+            (long, long, long, long) Totals(string p)
+            {
+                var stat = GameMain.statistics.production.factoryStatPool[Host.Manager(p).Index];
+                ProductStat Of(int item) => stat.productPool[stat.productIndices[item]];
+                return (Of(Items.Ore).produced, Of(Items.Ore).consumed, Of(Items.Ingot).produced, Host.Station(p).CountOf(Items.Ore));
+            }
+            var (a0, a1, a2, a3) = Totals(planet);
+            var (h0, h1, h2, h3) = Totals("Helios");
+            Host.Run(ticks);
+            var (b0, b1, b2, b3) = Totals(planet);
+            var (g0, g1, g2, g3) = Totals("Helios");
+            helios = (g0 - h0, g1 - h1, g2 - h2, g3 - h3);
+            return (b0 - a0, b1 - a1, b2 - a2, b3 - a3);
+        }
+
         [Fact]
         public void FrozenPlanetsMineOnlyWithPlanetMinerLoaded()
         {
@@ -139,15 +159,23 @@ namespace PlanetFreeze.Tests
                 Assert.Contains("frozen planets will not mine", log.ToString());
                 Assert.Equal(lastMined, aurora.factory.factorySystem.minerPool[1].lastTick);
 
-                Assembly.Load("PlanetMiner");
+                // The mod mines every planet from now on; Aurora measures again with it.
+                Chainloader.LoadPlugins(Assembly.Load("PlanetMiner"));
                 FreezeManager.ResetMinerLookup();
-                Host.Run(20);
-                var ore = Host.Station("Aurora").CountOf(Items.Ore);
-                Host.Run(600);
+                FreezeManager.RequestWake(aurora.factory.planetId, "PlanetMiner loaded");
+                Host.Run(300);
                 Assert.True(FreezeManager.PlanetMinerPresent);
-                Assert.InRange(aurora.factory.factorySystem.minerPool[1].lastTick, GameMain.gameTick - 120, GameMain.gameTick);
-                // The miner's two ore a second come on top of the replayed rates, which use them up.
-                Assert.InRange(Host.Station("Aurora").CountOf(Items.Ore) - ore, 18, 22);
+                Assert.Equal(FactoryMode.Frozen, aurora.Mode);
+
+                // Frozen Aurora keeps the rates of Helios, the same miner and smelter simulated:
+                // the mined ore taken out of its measurement comes back from the mod's own mining.
+                var frozen = Rates("Aurora", 1200, out var live);
+                Assert.Equal(FactoryMode.Frozen, aurora.Mode);
+                Assert.InRange(live.oreMade, 38, 42);
+                Assert.InRange(frozen.oreMade, live.oreMade - 4, live.oreMade + 4);
+                Assert.InRange(frozen.oreUsed, live.oreUsed - 4, live.oreUsed + 4);
+                Assert.InRange(frozen.ingotsMade, live.ingotsMade - 2, live.ingotsMade + 2);
+                Assert.InRange(frozen.oreStored, live.oreStored - 4, live.oreStored + 4);
             }
             finally { Console.SetOut(console); }
         }

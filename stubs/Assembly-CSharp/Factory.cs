@@ -151,6 +151,7 @@ public struct MinerComponent
     public double progress;
     public long lastTick;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void InternalUpdate(PlanetFactory factory, FactoryProductionStat stat, float speed, long time)
     {
         lastTick = time;

@@ -1,20 +1,43 @@
 /*
- * Stand-in for the optional PlanetMiner mod: it mines the miners of a factory the game does not
- * simulate into their stations, for the ticks since each miner last mined, and records per factory
- * what it mined until TakeMined hands the record over.
+ * Stand-in for the optional PlanetMiner mod: a plug-in that mines the planets' miners itself, in
+ * place of the game's miner step. At the start of each frame, before the factories' own step, it
+ * mines the factories that the game simulated in the frame before; a factory the game does not
+ * simulate it mines when MineFrozenFactory is called. Each miner mines for the ticks since it last
+ * mined. What it mines is counted in the production statistics and recorded per factory until
+ * TakeMined hands the record over.
  */
-using System;
 using System.Collections.Generic;
+using BepInEx;
+using HarmonyLib;
 
 namespace PlanetMiner
 {
+    [BepInPlugin("planetminer", "PlanetMiner", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        private void Awake() => new Harmony("planetminer").CreateClassProcessor(typeof(MinerPatch)).Patch();
+    }
+
     public static class MinerPatch
     {
         private static readonly Dictionary<int, Dictionary<int, long>> mined = new Dictionary<int, Dictionary<int, long>>();
 
-        public static void MineFrozenFactory(FactorySystem factorySystem)
+        [HarmonyPrefix, HarmonyPatch(typeof(MinerComponent), nameof(MinerComponent.InternalUpdate))]
+        private static bool SkipGameMiner() => false;
+
+        /// <summary>At a frame's start, before their buildings run, the factories that the game keeps simulating.</summary>
+        [HarmonyPrefix, HarmonyPatch(typeof(GameLogic), nameof(GameLogic.PrepareFactories))]
+        private static void MineBeforeFrame(GameLogic __instance)
+        {
+            for (int i = 0; i < __instance.factoryCount; i++) Mine(__instance.factories[i].factorySystem);
+        }
+
+        public static void MineFrozenFactory(FactorySystem factorySystem) => Mine(factorySystem);
+
+        private static void Mine(FactorySystem factorySystem)
         {
             var factory = factorySystem.factory;
+            var stat = GameMain.statistics.production.factoryStatPool[factory.index];
             long now = GameMain.gameTick;
             float speed = GameMain.history?.miningSpeedScale ?? 1f;
             for (int i = 1; i < factorySystem.minerCursor; i++)
@@ -30,6 +53,7 @@ namespace PlanetMiner
                 lock (station) n = station.Add(miner.productId, n);
                 miner.progress -= n * (double)miner.period;
                 if (n == 0) continue;
+                stat.AddProduct(miner.productId, n);
                 lock (mined)
                 {
                     if (!mined.TryGetValue(factory.index, out var record)) mined[factory.index] = record = new Dictionary<int, long>();
