@@ -177,7 +177,12 @@ namespace PlanetFreeze.Tests
                 Assert.InRange(frozen.ingotsMade, live.ingotsMade - 2, live.ingotsMade + 2);
                 Assert.InRange(frozen.oreStored, live.oreStored - 4, live.oreStored + 4);
             }
-            finally { Console.SetOut(console); }
+            finally
+            {
+                // The other tests run on the game's own miners.
+                new HarmonyLib.Harmony("planetminer").UnpatchAll("planetminer");
+                Console.SetOut(console);
+            }
         }
     }
 }
