@@ -46,6 +46,8 @@ namespace PlanetFreeze.Example
                 var layer = sphere.AddLayer(5000f);
                 for (int i = 0; i < 8; i++) sphere.AddNode(layer, 30);
             }
+            // Each star has a Dark Fog hive.
+            data.spaceSector.dfHives = System.Array.ConvertAll(data.galaxy.stars, s => new EnemyDFHiveSystem { starData = s });
 
             // Aurora: a miner brings 2 ore each 60 ticks, a smelter makes them into 1 ingot, supplied to the galaxy.
             var a = data.GetOrCreateFactory(aurora);

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using UnityEngine.EventSystems;
 
 namespace PlanetFreeze.Example
 {
@@ -24,6 +25,9 @@ namespace PlanetFreeze.Example
   orbit STAR ORBIT on|off    enable or disable a swarm orbit of a star's Dyson sphere
   stations [PLANET]          print the station stores
   window PLANET STATION      open the station window; 'window close' closes it
+  hover                      move the pointer over the station window and print its tip
+  attack PLANET [LANCERS]    the Dark Fog hive of the planet's star sends lancers at it (12 by default)
+  tech                       finish the research of the current tech
   report | shadow | options | render     print the plug-in's reports
   call CLASS.METHOD ARGS...  call a public static method of FreezeManager or Render.Core (the console)
   quit";
@@ -94,6 +98,31 @@ namespace PlanetFreeze.Example
                     if (w[1] == "close") { UIRoot.instance.uiGame.stationWindow.Close(); return "window closed"; }
                     UIRoot.instance.uiGame.stationWindow.Open(Planet(w[1]).factory, int.Parse(w[2]));
                     return "window open";
+                case "hover":
+                {
+                    var window = UIRoot.instance.uiGame.stationWindow;
+                    if (!window.active) return "no station window open";
+                    var pointer = new PointerEventData();
+                    UIButtonTip.last = null;
+                    window.gameObject.GetComponent<IPointerEnterHandler>()?.OnPointerEnter(pointer);
+                    var tip = UIButtonTip.last;
+                    window.gameObject.GetComponent<IPointerExitHandler>()?.OnPointerExit(pointer);
+                    return tip == null ? "no tip" : "tip: " + tip.title + "\n" + tip.text;
+                }
+                case "attack":
+                {
+                    var p = Planet(w[1]);
+                    var lancers = w.Length > 2 ? int.Parse(w[2], CultureInfo.InvariantCulture) : 12;
+                    data.spaceSector.dfHives[p.star.index].LaunchLancerAssault(lancers, p.id);
+                    return "the Dark Fog hive of " + p.star.name + " sent " + lancers + " lancers at " + p.displayName;
+                }
+                case "tech":
+                {
+                    var tech = GameMain.history.currentTech;
+                    if (tech == 0) return "no tech in research";
+                    GameMain.history.NotifyTechUnlock(tech);
+                    return "tech " + tech + " researched";
+                }
                 case "report": return FreezeManager.Report();
                 case "shadow": return FreezeManager.ShadowReport();
                 case "options": return FreezeManager.OptionsText();

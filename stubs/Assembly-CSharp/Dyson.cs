@@ -84,13 +84,12 @@ public class DysonSwarm
     public int orbitCursor = 1;
     public uint randSeed = 1;
     public long sailCount;
-    public long[] sailsByOrbit = new long[32];
     public SailBullet[] bulletPool = new SailBullet[16];
     public int bulletCursor = 1;
     public int[] bulletRecycle = new int[16];
     public int bulletRecycleCursor;
     public object bullet_pool_lock = new object();
-    public long velPasses, posPasses, draws;
+    public long draws;
 
     public DysonSwarm(DysonSphere sphere) { dysonSphere = sphere; }
 
@@ -139,8 +138,6 @@ public class DysonSwarm
     public void AddSolarSailList(ref DysonSail sail, int orbitId)
     {
         sailCount++;
-        if (orbitId >= sailsByOrbit.Length) Array.Resize(ref sailsByOrbit, orbitId + 1);
-        sailsByOrbit[orbitId]++;
         dysonSphere.needRecalculatePower = true;
     }
 
@@ -166,10 +163,10 @@ public class DysonSwarm
     public void DrawPost() { draws++; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Dispatch_UpdateVel() { velPasses++; }
+    public void Dispatch_UpdateVel() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Dispatch_UpdatePos() { posPasses++; }
+    public void Dispatch_UpdatePos() { }
 }
 
 public class DysonSphere

@@ -25,10 +25,7 @@ public class EntityData
     public int stationId;
 }
 
-public class PrebuildData
-{
-    public int protoId;
-}
+public class PrebuildData { }
 
 public class PlanetFactory
 {
@@ -40,7 +37,6 @@ public class PlanetFactory
     public PlanetTransport transport;
     public EnemyDFGroundSystem enemySystem = new EnemyDFGroundSystem();
     public DefenseSystem defenseSystem = new DefenseSystem();
-    public CargoContainer cargoContainer = new CargoContainer();
     public int entityCount;
     public int prebuildCount;
 
@@ -344,14 +340,6 @@ public class FactorySystem
         if (minerCursor == minerPool.Length) Array.Resize(ref minerPool, minerCursor * 2);
         int id = minerCursor++;
         minerPool[id] = new MinerComponent { id = id, stationId = stationId, productId = productId, period = period };
-        return id;
-    }
-
-    public int NewInserter()
-    {
-        if (inserterCursor == inserterPool.Length) Array.Resize(ref inserterPool, inserterCursor * 2);
-        int id = inserterCursor++;
-        inserterPool[id] = new InserterComponent { id = id };
         return id;
     }
 

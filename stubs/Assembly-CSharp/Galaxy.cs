@@ -39,7 +39,6 @@ public struct AstroData
 {
     public int id;
     public VectorLF3 uPos;
-    public Quaternion uRot;
 }
 
 public class GalaxyData
@@ -81,7 +80,7 @@ public class GalaxyData
     private void SetAstro(int id, VectorLF3 pos)
     {
         if (astrosData.Length <= id) Array.Resize(ref astrosData, id + 100);
-        astrosData[id] = new AstroData { id = id, uPos = pos, uRot = Quaternion.identity };
+        astrosData[id] = new AstroData { id = id, uPos = pos };
     }
 }
 
@@ -150,23 +149,17 @@ public class SpaceSector
 {
     public SkillSystem skillSystem = new SkillSystem();
     public EnemyDFHiveSystem[] dfHives = new EnemyDFHiveSystem[0];
-    public long hatredAdded;
-
     public static bool IsPlanetAstro(int astroId) => astroId > 100 && astroId % 100 != 0 && astroId < 1000000;
 
-    public void AddHivePlanetHatred(int starIndex, int planetId, int amount) => hatredAdded += amount;
+    public void AddHivePlanetHatred(int starIndex, int planetId, int amount) { }
 }
 
 /// <summary>A Dark Fog hive of a star.</summary>
 public class EnemyDFHiveSystem
 {
     public StarData starData;
-    public int assaults;
 
     /// <summary>Sends lancers from the hive toward a planet.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void LaunchLancerAssault(int lancerCount, int targetAstroId)
-    {
-        assaults++;
-    }
+    public void LaunchLancerAssault(int lancerCount, int targetAstroId) { }
 }

@@ -89,7 +89,6 @@ public class GameHistoryData
     public bool logisticShipWarpDrive;
     public float logisticShipWarpSpeedModified = 1000000f;
     public int logisticShipCarries = 100;
-    public readonly HashSet<int> techUnlocked = new HashSet<int>();
     public readonly HashSet<int> featureKeys = new HashSet<int>();
 
     public bool HasFeatureKey(int key) => featureKeys.Contains(key);
@@ -98,7 +97,6 @@ public class GameHistoryData
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void NotifyTechUnlock(int techId)
     {
-        techUnlocked.Add(techId);
         if (currentTech == techId) currentTech = 0;
     }
 }
@@ -161,14 +159,12 @@ public class HybridBarrier
 public class BatchTaskContext
 {
     public int count;
-    public int threadCount;
     public long[] batchValues = new long[0];
     public int[] sortedIndices = new int[0];
 
     public void ResetFrame(int count, int threadCount)
     {
         this.count = count;
-        this.threadCount = threadCount;
         if (batchValues.Length < count) { batchValues = new long[count]; sortedIndices = new int[count]; }
         Array.Clear(batchValues, 0, batchValues.Length);
     }

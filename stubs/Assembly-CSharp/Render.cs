@@ -210,6 +210,9 @@ public class UIButtonTip : MonoBehaviour
     public string title;
     public string text;
 
+    /// <summary>The tip shown last.</summary>
+    public static UIButtonTip last;
+
     public static UIButtonTip Create(bool topLevel, string title, string text, int corner, Vector2 offset, int width,
         Transform parent, string keyTip, string descTip)
     {
@@ -218,6 +221,6 @@ public class UIButtonTip : MonoBehaviour
         var tip = go.AddComponent<UIButtonTip>();
         tip.title = title;
         tip.text = text;
-        return tip;
+        return last = tip;
     }
 }

@@ -25,7 +25,7 @@ public class FactoryProductionStat
     public long powerGenRegister, powerConRegister, powerChaRegister, powerDisRegister, powerExpRegister;
     public long hashRegister;
     public bool itemChanged;
-    public long hashTotal, powerGenTotal;
+    public long hashTotal;
 
     public void Init()
     {
@@ -65,7 +65,6 @@ public class FactoryProductionStat
             consumeRegister[p.itemId] = 0;
         }
         hashTotal += hashRegister;
-        powerGenTotal += powerGenRegister;
         hashRegister = powerGenRegister = powerConRegister = powerChaRegister = powerDisRegister = powerExpRegister = 0;
     }
 }

@@ -34,11 +34,7 @@ namespace BepInEx
         public static string ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata;
-        public BaseUnityPlugin Instance;
-    }
+    public class PluginInfo { }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -64,20 +60,17 @@ namespace BepInEx.Bootstrap
         /// Creates every plug-in of the assembly on its own GameObject, lists it in PluginInfos
         /// and runs its Awake, as the loader does at game start.
         /// </summary>
-        public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
+        public static void LoadPlugins(Assembly assembly)
         {
-            var loaded = new List<BaseUnityPlugin>();
             foreach (var type in assembly.GetTypes())
             {
                 var meta = type.GetCustomAttribute<BepInPlugin>();
                 if (meta == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                 var plugin = (BaseUnityPlugin)Activator.CreateInstance(type, true);
                 plugin.gameObject = new GameObject(meta.Name);
-                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+                PluginInfos[meta.GUID] = new PluginInfo();
                 type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(plugin, null);
-                loaded.Add(plugin);
             }
-            return loaded;
         }
     }
 }

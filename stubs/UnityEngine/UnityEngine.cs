@@ -99,10 +99,11 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() where T : Component
+        /// <summary>The first component that is a T: a class, or an interface such as an event handler.</summary>
+        public T GetComponent<T>()
         {
             foreach (var c in components) if (c is T t) return t;
-            return null;
+            return default;
         }
     }
 
@@ -128,7 +129,7 @@ namespace UnityEngine
     public class MaterialPropertyBlock { }
 
     /// <summary>Keeps the last data handed to it and how many elements were sent.</summary>
-    public class ComputeBuffer : IDisposable
+    public class ComputeBuffer
     {
         public readonly int count, stride;
         public Array lastData;
@@ -145,8 +146,6 @@ namespace UnityEngine
             lastCount = count;
             uploads++;
         }
-
-        public void Dispose() { }
     }
 
     public static class Graphics
