@@ -122,23 +122,12 @@ namespace PlanetFreeze.Tests
             Assert.InRange(Host.Station("Cinder", 2).CountOf(Items.Ore) - ore, 115, 125);
         }
 
-        /// <summary>What the planet and Helios make and use, and their ore stores' change, over the ticks.</summary>
-        private static (long oreMade, long oreUsed, long ingotsMade, long oreStored) Rates(string planet, int ticks,
-            out (long oreMade, long oreUsed, long ingotsMade, long oreStored) helios)
+        /// <summary>A planet's ore made, ore used and ingots made so far, and the ore in its station.</summary>
+        private static long[] Totals(string planet)
         {
-            (long, long, long, long) Totals(string p)
-            {
-                var stat = GameMain.statistics.production.factoryStatPool[Host.Manager(p).Index];
-                ProductStat Of(int item) => stat.productPool[stat.productIndices[item]];
-                return (Of(Items.Ore).produced, Of(Items.Ore).consumed, Of(Items.Ingot).produced, Host.Station(p).CountOf(Items.Ore));
-            }
-            var (a0, a1, a2, a3) = Totals(planet);
-            var (h0, h1, h2, h3) = Totals("Helios");
-            Host.Run(ticks);
-            var (b0, b1, b2, b3) = Totals(planet);
-            var (g0, g1, g2, g3) = Totals("Helios");
-            helios = (g0 - h0, g1 - h1, g2 - h2, g3 - h3);
-            return (b0 - a0, b1 - a1, b2 - a2, b3 - a3);
+            var stat = GameMain.statistics.production.factoryStatPool[Host.Manager(planet).Index];
+            ProductStat Of(int item) => stat.productPool[stat.productIndices[item]];
+            return new[] { Of(Items.Ore).produced, Of(Items.Ore).consumed, Of(Items.Ingot).produced, Host.Station(planet).CountOf(Items.Ore) };
         }
 
         [Fact]
@@ -169,13 +158,15 @@ namespace PlanetFreeze.Tests
 
                 // Frozen Aurora keeps the rates of Helios, the same miner and smelter simulated:
                 // the mined ore taken out of its measurement comes back from the mod's own mining.
-                var frozen = Rates("Aurora", 1200, out var live);
+                var (aurora0, helios0) = (Totals("Aurora"), Totals("Helios"));
+                Host.Run(1200);
+                var frozen = Totals("Aurora").Zip(aurora0, (now, was) => now - was).ToArray();
+                var live = Totals("Helios").Zip(helios0, (now, was) => now - was).ToArray();
                 Assert.Equal(FactoryMode.Frozen, aurora.Mode);
-                Assert.InRange(live.oreMade, 38, 42);
-                Assert.InRange(frozen.oreMade, live.oreMade - 4, live.oreMade + 4);
-                Assert.InRange(frozen.oreUsed, live.oreUsed - 4, live.oreUsed + 4);
-                Assert.InRange(frozen.ingotsMade, live.ingotsMade - 2, live.ingotsMade + 2);
-                Assert.InRange(frozen.oreStored, live.oreStored - 4, live.oreStored + 4);
+                Assert.InRange(live[0], 38, 42);
+                // Ore made, ore used, ingots made and ore stored: within 4, 4, 2 and 4 of the live planet's.
+                var slack = new long[] { 4, 4, 2, 4 };
+                for (int k = 0; k < slack.Length; k++) Assert.InRange(frozen[k], live[k] - slack[k], live[k] + slack[k]);
             }
             finally
             {
