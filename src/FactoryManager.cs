@@ -1280,8 +1280,8 @@ namespace PlanetFreeze
         private int idleCount;
         private readonly List<ProjectileData> dysonList = new List<ProjectileData>();
         /// <summary>
-        /// Energy request gathered for this tick. DysonBeforeTick zeroes it, MainManager adds it
-        /// to the sphere on every idle tick, and MeasureEnd uses it for factories without receivers.
+        /// Energy request gathered for this tick. DysonBeforeTick zeroes it, DysonIdleTick adds it
+        /// to the sphere, and MeasureEnd uses it for factories without receivers.
         /// </summary>
         public long EnergyReqCurrentTick;
 
@@ -2052,6 +2052,8 @@ namespace PlanetFreeze
         {
             if (factory.dysonSphere != null)
             {
+                // The collected request is added on every idle tick, not just once per batch.
+                factory.dysonSphere.energyReqCurrentTick += EnergyReqCurrentTick;
                 if (dysonList.Count > 0)
                 {
                     idleCount++;

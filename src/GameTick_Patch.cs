@@ -1,9 +1,9 @@
 /*
  * The hooks on the game loop that drive MainManager: game begin, frame begin, the power step (the
- * frozen factories' Dyson requests, and each simulated factory's own request for its idle ticks),
- * the end of the spheres' tick, the statistics tick, the vein collectors' mining, and the transport
- * workers that hand each planet and their spare time to ShipSplit. FixLocalLabOutput runs once a
- * frame after transport.
+ * frozen factories' Dyson requests, each simulated factory's own request for its idle ticks, and
+ * the idle factories' Dyson tick), the end of the spheres' tick, the statistics tick, the vein
+ * collectors' mining, and the transport workers that hand each planet and their spare time to
+ * ShipSplit. FixLocalLabOutput runs once a frame after transport.
  */
 using HarmonyLib;
 

@@ -4,7 +4,8 @@
  * refreshes the history signatures and combat holds, checks the frozen receivers' sphere drift,
  * lets every manager decide its mode, fills the frozen factories' statistics, and leaves in
  * GameLogic.factories only the factories the game simulates this tick; after the power step it
- * adds the Dyson requests of the factories not simulated; after the spheres it replays launches
+ * adds the frozen factories' Dyson requests and runs the idle Dyson tick (request, sails and
+ * rockets) of the factories not simulated; after the spheres it replays the frozen launches
  * and ends the station tick; at the statistics tick it measures or shadows each factory's
  * statistics.
  */
@@ -84,13 +85,12 @@ namespace PlanetFreeze
             logic.factoryCount = active;
         }
 
-        /// <summary>After the power step: the frozen factories' requests, and each idle factory's request of its last active tick.</summary>
+        /// <summary>After the power step: the frozen factories' requests, and each idle factory's idle Dyson tick.</summary>
         internal static void AfterPowerSystems()
         {
             if (FreezeManager.Mode != FreezeMode.Off) FreezeManager.AddFrozenDysonRequests();
             foreach (var fm in Factories)
-                if (!fm.IsActive && fm.Mode != FactoryMode.Frozen && fm.factory.dysonSphere != null)
-                    fm.factory.dysonSphere.energyReqCurrentTick += fm.EnergyReqCurrentTick;
+                if (!fm.IsActive && fm.Mode != FactoryMode.Frozen) fm.DysonIdleTick();
         }
 
         internal static void AfterSpheres()
@@ -99,7 +99,6 @@ namespace PlanetFreeze
             foreach (var fm in Factories)
             {
                 if (fm.IsActive) fm.DysonColletEnd();
-                else if (fm.Mode != FactoryMode.Frozen) fm.DysonIdleTick();
                 fm.StationAfterTick();
             }
         }
