@@ -4,9 +4,9 @@
  * skips planets in the deferred set while activeTick matches the game tick. Prepare runs before
  * transport: it replans every ReplanTicks ticks and copies the frame's arguments into static
  * fields, and Plan fills the deferred set and the chunk queue. Workers drain the queue through
- * RunChunks, which waits on each factory's done flag set by MarkDone. Finish runs any unclaimed
- * chunks on the main thread and clears activeTick, so TickRemote goes back to ticking every
- * station.
+ * RunChunks, which waits on each factory's done flag set by MarkDone and runs the chunks of one
+ * planet one at a time. Finish runs any unclaimed chunks on the main thread and clears activeTick,
+ * so TickRemote goes back to ticking every station.
  */
 using System;
 using System.Collections.Generic;
@@ -392,12 +392,17 @@ namespace PlanetFreeze
             // Profiling samples are taken only for worker calls; Finish passes -1.
             if (threadOrdinal >= 0)
                 DeepProfiler.BeginSample(DPEntry.InternalTickRemote, threadOrdinal, factory.planetId);
-            for (int j = chunkStart[c]; j < end; j++)
+            // The chunks of one planet share its consumption register and its stations' partners,
+            // which InternalTickRemote writes unsynchronised, so they run one at a time.
+            lock (transport)
             {
-                StationComponent st = pool[j];
-                if (st != null && st.id == j && st.isStellar)
-                    st.InternalTickRemote(factory, timeGene, sailSpeed, warpSpeed,
-                        shipCarries, gStationPool, astros, ref rp, ref rr, starmap, consumeRegister);
+                for (int j = chunkStart[c]; j < end; j++)
+                {
+                    StationComponent st = pool[j];
+                    if (st != null && st.id == j && st.isStellar)
+                        st.InternalTickRemote(factory, timeGene, sailSpeed, warpSpeed,
+                            shipCarries, gStationPool, astros, ref rp, ref rr, starmap, consumeRegister);
+                }
             }
             if (threadOrdinal >= 0)
                 DeepProfiler.EndSample(threadOrdinal);

@@ -4,6 +4,8 @@
  * as the plain path.
  */
 using System.Linq;
+using System.Threading;
+using HarmonyLib;
 using PlanetFreeze.Example;
 using Xunit;
 
@@ -38,6 +40,38 @@ namespace PlanetFreeze.Tests
                 Assert.Equal(withSplit, CinderOre());
             }
             finally { ShipSplit.Enabled = true; }
+        }
+
+        private static int cinderId, cinderInFlight, cinderOverlaps;
+        private static void EnterRemote(StationComponent __instance)
+        {
+            if (__instance.planetId != cinderId) return;
+            if (Interlocked.Increment(ref cinderInFlight) > 1) Interlocked.Increment(ref cinderOverlaps);
+            Thread.Sleep(1);
+        }
+        private static void LeaveRemote(StationComponent __instance)
+        {
+            if (__instance.planetId == cinderId) Interlocked.Decrement(ref cinderInFlight);
+        }
+
+        [Fact]
+        public void TheChunksOfOnePlanetRunOneAtATime()
+        {
+            // The chunks of a planet share its consumption register, so no two may tick at once.
+            var h = new Harmony("planetfreeze.tests.chunks");
+            try
+            {
+                h.Patch(AccessTools.Method(typeof(StationComponent), nameof(StationComponent.InternalTickRemote)),
+                    prefix: new HarmonyMethod(typeof(ShipSplitTests), nameof(EnterRemote)),
+                    postfix: new HarmonyMethod(typeof(ShipSplitTests), nameof(LeaveRemote)));
+                Host.NewGame(FreezeMode.Off);
+                cinderId = Host.Station("Cinder").planetId;
+                cinderOverlaps = 0;
+                Host.Run(60);
+                Assert.Equal(3, ShipSplit.Chunks);
+                Assert.Equal(0, cinderOverlaps);
+            }
+            finally { h.UnpatchAll("planetfreeze.tests.chunks"); }
         }
     }
 }
