@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -2028,7 +2029,7 @@ namespace PlanetFreeze
         {
             if (dysonBag == null)
             {
-                dysonBag = new ConcurrentBag<ProjectileData>();
+                Interlocked.CompareExchange(ref dysonBag, new ConcurrentBag<ProjectileData>(), null);
             }
             dysonBag.Add(new ProjectileData() { PlanetId = planetId, TargetId = targetId, LocalPos = localPos });
         }

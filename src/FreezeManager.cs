@@ -69,10 +69,11 @@ namespace PlanetFreeze
             if (variants != null)
             {
                 List<char> ls = new List<char>();
-                // Each part separated by a comma, space or semicolon contributes only its first
-                // character, upper-cased. For example "e, guide ,x" gives 'E', 'G' and 'X', and
-                // 'X' is then rejected because it lies outside A..H.
-                foreach (string part in variants.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries))
+                // Each part separated by a comma, space or semicolon and not blank once trimmed
+                // contributes only its first character, upper-cased. For example "e, guide ,x"
+                // gives 'E', 'G' and 'X', and 'X' is then rejected because it lies outside A..H.
+                foreach (string part in variants.Split(new[] { ',', ' ', ';' },
+                    StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     char ch = char.ToUpperInvariant(part.Trim()[0]);
                     if (ch >= 'A' && ch <= 'H' && !ls.Contains(ch)) ls.Add(ch);

@@ -54,15 +54,17 @@ namespace PlanetFreeze.Render
                 if (oc.Size == 1) a[v] = oc;
                 else b[v & 0xFF] = oc;
             }
-            // two is filled before one is assigned, so the one != null check only passes once both
-            // tables exist.
-            two = new OpCode[256];
-            one = new OpCode[256];
+            var t1 = new OpCode[256];
+            var t2 = new OpCode[256];
             for (int i = 0; i < 256; i++)
             {
-                one[i] = a[i] ?? default(OpCode);
-                two[i] = b[i] ?? default(OpCode);
+                t1[i] = a[i] ?? default(OpCode);
+                t2[i] = b[i] ?? default(OpCode);
             }
+            // Both tables are filled before they are published, two before one, so the one != null
+            // check only passes once both are complete.
+            two = t2;
+            one = t1;
         }
 
         static void Add(ref ulong h, MethodBase m)
