@@ -75,7 +75,7 @@ namespace PlanetFreeze
                 foreach (string part in variants.Split(new[] { ',', ' ', ';' },
                     StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
-                    char ch = char.ToUpperInvariant(part.Trim()[0]);
+                    char ch = char.ToUpperInvariant(part[0]);
                     if (ch >= 'A' && ch <= 'H' && !ls.Contains(ch)) ls.Add(ch);
                 }
                 // Input with no valid letter keeps the previous list, so the list is never left
