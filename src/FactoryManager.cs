@@ -391,8 +391,8 @@ namespace PlanetFreeze
             var dir = VectorLF3.Cross(orbitDir, starPos - planetPos).normalized * radius;
             // Spread scale from the distance between the planet and the launch point. Above 1 it
             // is compressed logarithmically: 2.0 becomes ln 2 + 1, about 1.69.
-            var speed = (starPos + dir - planetPos).magnitude / 5000f * 0.15;
-            if (speed > 1.0) speed = Math.Log(speed) + 1.0;
+            var spread = (starPos + dir - planetPos).magnitude / 5000f * 0.15;
+            if (spread > 1.0) spread = Math.Log(spread) + 1.0;
             // Base velocity is perpendicular to the offset within the orbit plane, with magnitude
             // sqrt(gravity / radius).
             var v = VectorLF3.Cross(dir, orbitDir).normalized * Math.Sqrt(sw.dysonSphere.gravity / radius);
@@ -400,10 +400,10 @@ namespace PlanetFreeze
             {
                 // Each sail draws three values from sw.randSeed, so replayed sails move the
                 // swarm's random sequence forward just as real launches would.
-                var rnd = dir + RandomTable.SphericNormal(ref sw.randSeed, speed * 150.0);
-                var vel = v + RandomTable.SphericNormal(ref sw.randSeed, speed * 0.48) + RandomTable.SphericNormal(ref sw.randSeed, 0.5);
+                var pos = dir + RandomTable.SphericNormal(ref sw.randSeed, spread * 150.0);
+                var vel = v + RandomTable.SphericNormal(ref sw.randSeed, spread * 0.48) + RandomTable.SphericNormal(ref sw.randSeed, 0.5);
                 DysonSail s;
-                s.px = (float)rnd.x; s.py = (float)rnd.y; s.pz = (float)rnd.z;
+                s.px = (float)pos.x; s.py = (float)pos.y; s.pz = (float)pos.z;
                 s.vx = (float)vel.x; s.vy = (float)vel.y; s.vz = (float)vel.z;
                 s.gs = 1f;
                 sw.AddSolarSailList(ref s, orbit);
@@ -484,9 +484,9 @@ namespace PlanetFreeze
             configSerialSeen = FreezeManager.ConfigSerial;
             if (optionsChanged) buildingsEntity = int.MinValue;    // the options decide which buildings exclude
 
-            // (time + Index) % 60 is true in exactly one tick of each 60 for any single factory, so its
+            // (time + Index) % SignaturePeriod is true in exactly one tick of each 60 for any single factory, so its
             // per-second checks are spread over the ticks by its index.
-            var checkNow = (time + Index) % 60 == 0;
+            var checkNow = (time + Index) % SignaturePeriod == 0;
             // The expensive building rescan is allowed only on the factory's per-second tick or
             // right after an option change.
             var candidate = IsCandidate(isLocal, checkNow || optionsChanged, time);
@@ -570,7 +570,7 @@ namespace PlanetFreeze
                     // Entity / station signature mismatch
                     else if (checkNow && SignatureChanged())
                     { wake = WakeReason.Layout;
-                      detail = lastSigEjectors ? $"ejector orbit setting changed" : "entity / prebuild / station signature changed"; }
+                      detail = lastSigEjectors ? "ejector orbit setting changed" : "entity / prebuild / station signature changed"; }
                     if (wake != null)
                     {
                         // A pending wake's detail already names what actually changed.
@@ -603,7 +603,7 @@ namespace PlanetFreeze
             if (t == techAtFreeze) { noTechRun = 0; return false; }
             if (t == 0)
             {
-                noTechRun = (noTechRun + 1);
+                noTechRun++;
                 if (noTechRun < Core.Opt.RegimeTicks) return false;
                 note = $"no tech researched for {noTechRun} ticks";
                 return true;
@@ -826,16 +826,16 @@ namespace PlanetFreeze
             bool coefOff = Math.Abs(now - core.AvgDysonCoef) > tol * Math.Max(core.AvgDysonCoef, 0.01);
             // Generation drift counts only when the frozen response was below 0.999 and the frozen
             // generation was positive. With tol 0.05 and 1000 frozen, 1060 live wakes the factory.
-            bool demand = core.AvgDysonCoef < 0.999 && core.AvgDysonGen > 0
+            bool genOff = core.AvgDysonCoef < 0.999 && core.AvgDysonGen > 0
                           && Math.Abs(gen / core.AvgDysonGen - 1d) > tol;
             // The detail is set before the wake code, the same order used by the other wake
             // producers in this class.
-            if (coefOff || demand)
+            if (coefOff || genOff)
                 PendingDetail = new WakeDetail
                 {
                     Note = $"sphere response {now:0.####} (frozen at {core.AvgDysonCoef:0.####}), generation {gen:0} (frozen at {core.AvgDysonGen:0})",
                 };
-            if (coefOff || demand)
+            if (coefOff || genOff)
                 PendingWake = (int)WakeReason.Dyson;
         }
 
@@ -1039,15 +1039,15 @@ namespace PlanetFreeze
             SlowPeriod = 0;
             UnstableFails = 0;
             // Item ids of this factory's production statistics
-            var nItemsMin = new int[1];
+            var statItems = new int[1];
             var st = GameMain.data?.statistics?.production;
             if (st?.factoryStatPool != null && Index < st.factoryStatPool.Length && st.factoryStatPool[Index] != null)
             {
                 var fs = st.factoryStatPool[Index];
-                nItemsMin = new int[Math.Max(1, fs.productCursor)];
-                for (var j = 1; j < fs.productCursor; j++) nItemsMin[j] = fs.productPool[j]?.itemId ?? 0;
+                statItems = new int[Math.Max(1, fs.productCursor)];
+                for (var j = 1; j < fs.productCursor; j++) statItems[j] = fs.productPool[j]?.itemId ?? 0;
             }
-            Core.Freeze(nItemsMin);
+            Core.Freeze(statItems);
             MinerCatchUp = true;
             if (Core.QuickFrozen) QuickFreezes++;
             if (Core.NoisyFreeze) NoisyFreezes++;
@@ -1122,7 +1122,7 @@ namespace PlanetFreeze
             detail.Reason = reason;
             detail.Tick = time;
             LastWakes.Add(detail);
-            if (LastWakes.Count > 5) LastWakes.RemoveAt(0);
+            if (LastWakes.Count > WakeHistory) LastWakes.RemoveAt(0);
             PendingDetail = null;
             SlowPeriod = 0;
             UnstableFails = 0;
@@ -1178,7 +1178,7 @@ namespace PlanetFreeze
             var veinList = new List<bool>();
             var itemsList = new List<int[]>();
             var maxList = new List<int[]>();
-            var interList = new List<bool>();
+            var outputBeltList = new List<bool>();
             var portsList = new List<bool[]>();
             // Only live stations with storage enter the layout, the same filter StationSignature
             // and MeasureEnd rely on.
@@ -1199,23 +1199,23 @@ namespace PlanetFreeze
                 maxList.Add(maxs);
                 // Belt ports: an output belt marks the station, an input belt marks the storage slot it
                 // feeds.
-                var interp = false;
+                var hasOutputBelt = false;
                 var ports = new bool[sc.storage.Length];
                 if (sc.slots != null)
                 {
                     foreach (var slot in sc.slots)
                     {
                         if (slot.beltId <= 0) continue;
-                        if (slot.dir == IODir.Output) interp = true;
+                        if (slot.dir == IODir.Output) hasOutputBelt = true;
                         else if (slot.dir == IODir.Input && slot.storageIdx >= 1
                                  && slot.storageIdx - 1 < ports.Length) ports[slot.storageIdx - 1] = true;
                     }
                 }
-                interList.Add(interp);
+                outputBeltList.Add(hasOutputBelt);
                 portsList.Add(ports);
             }
             var layout = SlotLayout.Build(stationList, veinList, itemsList, maxList);
-            layout.SetPorts(interList, portsList);
+            layout.SetPorts(outputBeltList, portsList);
             return layout;
         }
 
@@ -1275,7 +1275,7 @@ namespace PlanetFreeze
 
         /// <summary>
         /// Created on first use. ConcurrentBag lets AddDysonData be called from several threads;
-        /// DysonColletEnd drains it into dysonList.
+        /// DysonCollectEnd drains it into dysonList.
         /// </summary>
         private ConcurrentBag<ProjectileData> dysonBag;
         private int idleCount;
@@ -1640,7 +1640,7 @@ namespace PlanetFreeze
             var factor = core.StatFactor;
             // Factors carry a fixed-point scale of 4096, so the denominator is scaled to match: a
             // factor of 4096 replays the rate unchanged.
-            var den = core.Den * 4096L;
+            var den = core.Den * FreezeCore.Q;
             var items = core.StatItems;
             var itemIdx = core.StatItemIdx;
             var nonZero = core.StatNonZero;
@@ -1679,7 +1679,7 @@ namespace PlanetFreeze
             st.itemChanged = false;
             if (core == null || core.StatItems == null) return;
             var factor = core.StatFactor;
-            var den = core.Den * 4096L;
+            var den = core.Den * FreezeCore.Q;
             var items = core.StatItems;
             var prod = st.productRegister;
             var cons = st.consumeRegister;
@@ -1884,8 +1884,7 @@ namespace PlanetFreeze
             Array.Copy(shReal, shPrevEnd, n); Array.Copy(shRealInc, shPrevEndInc, n);
             shPrevTick = gt;
             // Real receiver request for this tick
-            var rcvModel = HasReceivers ? (MeasuredReceiverReq >= 0 ? MeasuredReceiverReq : ReceiverRequest()) : 0L;
-            var tickNo = GameMain.gameTick;
+            var realReceiverReq = HasReceivers ? (MeasuredReceiverReq >= 0 ? MeasuredReceiverReq : ReceiverRequest()) : 0L;
             var rProd = real.productRegister; var rCon = real.consumeRegister;
             // The mined-direct feed this very tick
             minedBuf.Clear();
@@ -1921,10 +1920,10 @@ namespace PlanetFreeze
                 }
                 sh.Acc.ModelHash += sh.Stat.hashRegister;
                 sh.Acc.RealHash += real.hashRegister;
-                if (c.NumDysonReq != 0 || rcvModel != 0)
+                if (c.NumDysonReq != 0 || realReceiverReq != 0)
                 {
                     sh.Acc.ModelReq += FreezeCore.Carry(ref c.AccDysonReq, c.NumDysonReq, c.Den);
-                    sh.Acc.RealReq += rcvModel;
+                    sh.Acc.RealReq += realReceiverReq;
                 }
                 // A null slot list makes every slot step.
                 var wake = c.Step(sh.V, sh.VInc, sh.Applied, sh.AppliedInc, null, out var failed);
@@ -1954,7 +1953,7 @@ namespace PlanetFreeze
                 sh.Diagnose(shReal, shTrans, shWin);
                 sh.Acc.AdaptSum += c.Adapt;
                 sh.RunTicks++;
-                if (tickNo < sh.DownUntil) sh.Acc.DownTicks++;
+                if (gt < sh.DownUntil) sh.Acc.DownTicks++;
                 sh.Acc.Ticks++;
                 var mWhy = "";
                 // A throttle counts only when Step reported no wake, as for the real factory.
@@ -1966,7 +1965,7 @@ namespace PlanetFreeze
                 else if (wake != null && failed >= 0)
                     mWhy = $"item {lay.ItemId[failed]} station {lay.StationIds[lay.SlotStation[failed]]} slot {lay.StoreIndex[failed]} model {sh.V[failed]} real {shReal[failed]}";
                 // Dyson coefficient check on the factory's per-second tick
-                if (wake == null && HasReceivers && c.DysonSamples > 0 && (tickNo + Index) % 60 == 0)
+                if (wake == null && HasReceivers && c.DysonSamples > 0 && (gt + Index) % 60 == 0)
                 {
                     var sph = SafeSphere();
                     if (sph != null)
@@ -2013,8 +2012,8 @@ namespace PlanetFreeze
                     sh.Acc.Wakes[(int)wake.Value]++;
                     // Marks the model as down for StableWindows windows of WindowTicks each after
                     // the wake.
-                    sh.DownUntil = Math.Max(sh.DownUntil, tickNo + (long)c.Opt.StableWindows * c.Opt.WindowTicks);
-                    sh.Acc.LastWake = $"{wake.Value} @{tickNo}: {mWhy}";
+                    sh.DownUntil = Math.Max(sh.DownUntil, gt + (long)c.Opt.StableWindows * c.Opt.WindowTicks);
+                    sh.Acc.LastWake = $"{wake.Value} @{gt}: {mWhy}";
                     // Resynchronise the model to the real state
                     Array.Copy(shReal, sh.V, n);
                     Array.Copy(shRealInc, sh.VInc, n);
@@ -2038,7 +2037,7 @@ namespace PlanetFreeze
             EnergyReqCurrentTick = 0;
         }
 
-        public void DysonColletEnd()
+        public void DysonCollectEnd()
         {
             if (dysonBag != null)
             {

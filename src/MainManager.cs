@@ -98,7 +98,7 @@ namespace PlanetFreeze
             FreezeManager.AddFrozenLaunches();
             foreach (var fm in Factories)
             {
-                if (fm.IsActive) fm.DysonColletEnd();
+                if (fm.IsActive) fm.DysonCollectEnd();
                 fm.StationAfterTick();
             }
         }
