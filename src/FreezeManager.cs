@@ -110,8 +110,8 @@ namespace PlanetFreeze
         {
             // Iterates a copy of the factory list, so a change to the list during the loop does
             // not disturb it.
-            FactoryManager[] statics = MainManager.Factories.ToArray();
-            foreach (FactoryManager f in statics)
+            FactoryManager[] managers = MainManager.Factories.ToArray();
+            foreach (FactoryManager f in managers)
             {
                 // The flush must come before Clear. A frame flushed after clearing would start the
                 // fresh totals with old data.
@@ -137,9 +137,9 @@ namespace PlanetFreeze
         /// </summary>
         public static string ShadowReport(int topItems = 10)
         {
-            FactoryManager[] statics = MainManager.Factories.ToArray();
+            FactoryManager[] managers = MainManager.Factories.ToArray();
             // Pending frames are flushed first, so the report includes the data still in progress.
-            foreach (FactoryManager f in statics) f.FlushShadows();
+            foreach (FactoryManager f in managers) f.FlushShadows();
 
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("shadow " + (Shadow ? "on" : "off") + ", variants " + new string(ShadowVariantList) + ", tick " + GameMain.gameTick + "; ratios are model / real (1 = the model reproduces the simulation)");
@@ -157,7 +157,7 @@ namespace PlanetFreeze
             // index 1 is reality.
             Dictionary<int, double[]> prod = new Dictionary<int, double[]>(), flow = new Dictionary<int, double[]>();
             double mHash = 0, rHash = 0, mReq = 0, rReq = 0, levSum = 0, actSum = 0, adaptSum = 0;
-            long levMax = 0, levN = 0, act = 0;
+            long levMax = 0, levN = 0, factoryTicks = 0;
             // Indexed by (int)WakeReason, sized like the accumulators' Wakes arrays: one slot per
             // reason.
             int[] wakes = new int[Enum.GetValues(typeof(WakeReason)).Length];
@@ -165,12 +165,12 @@ namespace PlanetFreeze
             // Per EQ_ITEMS position, [k,0] is the model and [k,1] is reality, both as amounts a
             // minute. equil holds production and equilIn holds consumption.
             double[,] equil = new double[EQ_ITEMS.Length, 2], equilIn = new double[EQ_ITEMS.Length, 2];
-            double minEquil = 0, minEquilH = 0;
+            double modelHashPerMin = 0, realHashPerMin = 0;
             // Tick totals over big planets only, used for the time-weighted would-be frozen share.
             long ticksB = 0, frozenB = 0;
             List<string> bigPlanets = new List<string>();
             List<string> recv = new List<string>();
-            foreach (FactoryManager f in statics)
+            foreach (FactoryManager f in managers)
             {
                     ShadowAcc a;
                     // Factories without this variant, or with no ticks yet, are skipped. This also
@@ -200,7 +200,7 @@ namespace PlanetFreeze
                     mReq += a.ModelReq; rReq += a.RealReq;
                     levSum += a.LevelAbsSum; levN += a.LevelSamples;
                     levMax = Math.Max(levMax, a.LevelMax);
-                    actSum += a.ActivitySum; act += a.Ticks;
+                    actSum += a.ActivitySum; factoryTicks += a.Ticks;
                     adaptSum += a.AdaptSum;
                     // Scales totals to one minute of 3600 ticks. For example, an accumulator
                     // spanning 7200 ticks gives per = 0.5, so 1000 units become 500 a minute.
@@ -212,10 +212,10 @@ namespace PlanetFreeze
                         equil[k, 0] += mp * per; equil[k, 1] += rp * per;
                         equilIn[k, 0] += mc * per; equilIn[k, 1] += rc * per;
                     }
-                    minEquil += a.ModelHash * per; minEquilH += a.RealHash * per;
+                    modelHashPerMin += a.ModelHash * per; realHashPerMin += a.RealHash * per;
                     // A planet counts as big when its live sorter count reaches ReportBigSorters.
-                    int si = SafeInserters(f.factory);
-                    if (si >= ReportBigSorters)
+                    int sorters = SafeInserters(f.factory);
+                    if (sorters >= ReportBigSorters)
                     {
                         ticksB += a.Ticks;
                         // DownTicks are the ticks that would not have been frozen, so the share is
@@ -228,7 +228,7 @@ namespace PlanetFreeze
                         string extra = wSum > 0 ? " (" + string.Join(" ", Enum.GetValues(typeof(WakeReason)).Cast<WakeReason>().Where(reason => a.Wakes[(int)reason] > 0).Select(reason => reason + "=" + a.Wakes[(int)reason])) + ")" : "";
                         // The mean adaptation value appears only for variant F, where AdaptSum is
                         // reported.
-                        bigPlanets.Add(f.factory?.planetId + " " + SafeName(f.factory) + " (" + si + " sorters): would-be wakes " + wSum + extra + ", would-be frozen " + (a.Ticks > 0 ? 1.0 - (double)a.DownTicks / a.Ticks : 0).ToString("0.###") + (variant == 'F' ? ", mean a " + (a.AdaptSum / a.Ticks).ToString("0.###") : "") + (a.LastWake.Length > 0 ? ", last " + a.LastWake : "") + "; worst station flow " + WorstFlowText(a, 3));
+                        bigPlanets.Add(f.factory?.planetId + " " + SafeName(f.factory) + " (" + sorters + " sorters): would-be wakes " + wSum + extra + ", would-be frozen " + (a.Ticks > 0 ? 1.0 - (double)a.DownTicks / a.Ticks : 0).ToString("0.###") + (variant == 'F' ? ", mean a " + (a.AdaptSum / a.Ticks).ToString("0.###") : "") + (a.LastWake.Length > 0 ? ", last " + a.LastWake : "") + "; worst station flow " + WorstFlowText(a, 3));
                     }
                     // A receiver line appears only when Dyson checks ran and at least one of them
                     // produced a Dyson wake.
@@ -280,15 +280,15 @@ namespace PlanetFreeze
             }
             // Averages fall back to 0 when no ticks or level samples were summed, so an empty
             // variant still prints a line.
-            sb.AppendLine("== variant " + variant + ": " + act + " factory ticks; hash " + Ratio(mHash, rHash).ToString("0.####") + "; receiver request " + Ratio(mReq, rReq).ToString("0.####") + "; mean activity " + (act > 0 ? actSum / act : 0).ToString("0.###") + "; level |model - real| mean " + (levN > 0 ? levSum / levN : 0).ToString("0.#") + " max " + levMax + "; would-be wakes " + string.Join(" ", Enum.GetValues(typeof(WakeReason)).Cast<WakeReason>().Where(r => wakes[(int)r] > 0).Select(r => r + "=" + wakes[(int)r])));
+            sb.AppendLine("== variant " + variant + ": " + factoryTicks + " factory ticks; hash " + Ratio(mHash, rHash).ToString("0.####") + "; receiver request " + Ratio(mReq, rReq).ToString("0.####") + "; mean activity " + (factoryTicks > 0 ? actSum / factoryTicks : 0).ToString("0.###") + "; level |model - real| mean " + (levN > 0 ? levSum / levN : 0).ToString("0.#") + " max " + levMax + "; would-be wakes " + string.Join(" ", Enum.GetValues(typeof(WakeReason)).Cast<WakeReason>().Where(r => wakes[(int)r] > 0).Select(r => r + "=" + wakes[(int)r])));
             // Time-weighted over big planets: the down ticks are summed first and divided once,
             // rather than averaging the per-planet shares.
-            sb.AppendLine("   big planets (>= " + ReportBigSorters + " sorters): would-be frozen share (time-weighted) " + (ticksB > 0 ? 1.0 - (double)frozenB / ticksB : 0).ToString("0.####") + " over " + bigPlanets.Count + " planets" + (variant == 'F' && act > 0 ? "; mean a " + (adaptSum / act).ToString("0.###") : ""));
+            sb.AppendLine("   big planets (>= " + ReportBigSorters + " sorters): would-be frozen share (time-weighted) " + (ticksB > 0 ? 1.0 - (double)frozenB / ticksB : 0).ToString("0.####") + " over " + bigPlanets.Count + " planets" + (variant == 'F' && factoryTicks > 0 ? "; mean a " + (adaptSum / factoryTicks).ToString("0.###") : ""));
             foreach (string line in bigPlanets) sb.AppendLine("     " + line);
             foreach (string line in recv) sb.AppendLine("   receivers: " + line);
             // Prints reality before the model, index 1 before index 0, matching the "real / model"
             // header.
-            sb.Append("   a minute, real / model: hash " + minEquilH.ToString("0") + " / " + minEquil.ToString("0"));
+            sb.Append("   a minute, real / model: hash " + realHashPerMin.ToString("0") + " / " + modelHashPerMin.ToString("0"));
             // Labels shown next to the ids in EQ_ITEMS, position for position. The two arrays must
             // keep the same length.
             string[] names = { "宇宙矩阵", "反物质", "临界光子", "重氢", "氢" };
@@ -316,10 +316,10 @@ namespace PlanetFreeze
         /// </summary>
         public static void CaptureReceiverRequests()
         {
-            List<FactoryManager> snapshot = MainManager.Factories;
-            for (int i = 0; i < snapshot.Count; i++)
+            List<FactoryManager> factories = MainManager.Factories;
+            for (int i = 0; i < factories.Count; i++)
             {
-                FactoryManager fm = snapshot[i];
+                FactoryManager fm = factories[i];
                 // Factories without receivers take no part in either the capture or the log.
                 if (!fm.HasReceivers) continue;
                 // Only an active factory that is measuring or shadowing stores its receiver
@@ -347,9 +347,9 @@ namespace PlanetFreeze
             // sums the requests of their inactive, non-frozen members.
             Dictionary<DysonSphere, StringBuilder> lines = new Dictionary<DysonSphere, StringBuilder>();
             Dictionary<DysonSphere, long> idle = new Dictionary<DysonSphere, long>();
-            for (int i = 0; i < snapshot.Count; i++)
+            for (int i = 0; i < factories.Count; i++)
             {
-                FactoryManager fm = snapshot[i];
+                FactoryManager fm = factories[i];
                 if (!fm.HasReceivers || fm.factory == null) continue;
                 DysonSphere ds = null;
                 try { ds = fm.factory.dysonSphere; } catch { }
@@ -500,7 +500,7 @@ namespace PlanetFreeze
         /// <summary>
         /// Volatile, so a value set on one thread is seen by the pass that reads it.
         /// </summary>
-        private static volatile int mineEveryTicks = 10;
+        private static volatile int mineEveryTicks = DefaultMineEveryTicks;
 
         /// <summary>
         /// Ticks between the passes over frozen factories, clamped to 1..MaxMineEveryTicks.
@@ -510,7 +510,7 @@ namespace PlanetFreeze
             get { return mineEveryTicks; }
             // Out-of-range input is clamped rather than rejected, for example 0 becomes 1 and 100
             // becomes 60.
-            set { int v = value < 1 ? 1 : value > MaxMineEveryTicks ? MaxMineEveryTicks : value; mineEveryTicks = v; }
+            set { mineEveryTicks = value < 1 ? 1 : value > MaxMineEveryTicks ? MaxMineEveryTicks : value; }
         }
 
         /// <summary>
@@ -583,7 +583,7 @@ namespace PlanetFreeze
             if (!minerResolved) ResolveMiner();
             if (minerEntry == null) return;
 
-            List<FactoryManager> snapshot = MainManager.Factories;
+            List<FactoryManager> factories = MainManager.Factories;
             float miningRate = GameMain.history?.miningSpeedScale ?? 0f;
             // Mining interval in ticks, 120 divided by the speed scale. For example, a scale of 2
             // gives 60, and a missing or zero scale gives 1.
@@ -594,9 +594,9 @@ namespace PlanetFreeze
             int period = MinePeriod(interval, MineEveryTicks);
             long tick = GameMain.gameTick;
 
-            for (int i = 0; i < snapshot.Count; i++)
+            for (int i = 0; i < factories.Count; i++)
             {
-                FactoryManager fm = snapshot[i];
+                FactoryManager fm = factories[i];
                 // Only frozen factories that the game is not currently simulating are mined here.
                 if (fm.Mode != FactoryMode.Frozen || fm.IsActive) continue;
 
@@ -634,15 +634,15 @@ namespace PlanetFreeze
                     var type = asm.GetType("PlanetMiner.MinerPatch", false);
                     // Both methods must be public, static and match the exact parameter types, or
                     // they count as absent.
-                    var m = type?.GetMethod("MineFrozenFactory", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, new[] { typeof(FactorySystem) }, null);
-                    var t = type?.GetMethod("TakeMined", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, new[] { typeof(int), typeof(Dictionary<int, long>) }, null);
+                    var mineMethod = type?.GetMethod("MineFrozenFactory", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, new[] { typeof(FactorySystem) }, null);
+                    var takeMethod = type?.GetMethod("TakeMined", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, new[] { typeof(int), typeof(Dictionary<int, long>) }, null);
                     // The take delegate is bound on its own, so it can exist even when
                     // MineFrozenFactory does not.
-                    if (t != null) minerTake = (Func<int, Dictionary<int, long>, bool>)Delegate.CreateDelegate(typeof(Func<int, Dictionary<int, long>, bool>), t);
-                    else if (m != null) Log.Warn("PlanetFreeze: PlanetMiner without TakeMined: frozen statistics of mined ore follow the measured average");
-                    if (m != null)
+                    if (takeMethod != null) minerTake = (Func<int, Dictionary<int, long>, bool>)Delegate.CreateDelegate(typeof(Func<int, Dictionary<int, long>, bool>), takeMethod);
+                    else if (mineMethod != null) Log.Warn("PlanetFreeze: PlanetMiner without TakeMined: frozen statistics of mined ore follow the measured average");
+                    if (mineMethod != null)
                     {
-                        minerEntry = (Action<FactorySystem>)Delegate.CreateDelegate(typeof(Action<FactorySystem>), m);
+                        minerEntry = (Action<FactorySystem>)Delegate.CreateDelegate(typeof(Action<FactorySystem>), mineMethod);
                         Log.Info("PlanetFreeze: PlanetMiner fork found, frozen planets keep mining");
                         return;
                     }
@@ -667,10 +667,10 @@ namespace PlanetFreeze
         /// </summary>
         public static void AddFrozenDysonRequests()
         {
-            List<FactoryManager> snapshot = MainManager.Factories;
-            for (int i = 0; i < snapshot.Count; i++)
+            List<FactoryManager> factories = MainManager.Factories;
+            for (int i = 0; i < factories.Count; i++)
             {
-                var fm = snapshot[i];
+                var fm = factories[i];
                 // Frozen factories still take part in the sphere's request through
                 // AddFrozenDysonRequest, since the game is not running them.
                 if (fm.Mode == FactoryMode.Frozen && !fm.IsActive) fm.AddFrozenDysonRequest();
@@ -683,10 +683,10 @@ namespace PlanetFreeze
         /// </summary>
         public static void AddFrozenLaunches()
         {
-            List<FactoryManager> snapshot = MainManager.Factories;
-            for (int i = 0; i < snapshot.Count; i++)
+            List<FactoryManager> factories = MainManager.Factories;
+            for (int i = 0; i < factories.Count; i++)
             {
-                FactoryManager fm = snapshot[i];
+                FactoryManager fm = factories[i];
                 if (fm.Mode == FactoryMode.Frozen && !fm.IsActive && fm.Core != null && fm.Core.HasLaunches)
                 {
                     try { fm.FrozenLaunch(); }
@@ -718,8 +718,7 @@ namespace PlanetFreeze
         /// </summary>
         public static string WriteStateNow()
         {
-            string error;
-            return (FreezeState.TryWrite(GameMain.gameTick, out error) ? "written: " : "failed: ") + FreezeState.LastWrite;
+            return (FreezeState.TryWrite(GameMain.gameTick, out _) ? "written: " : "failed: ") + FreezeState.LastWrite;
         }
 
         public static string SetStateOptions(string file, bool ignoreTick)
@@ -961,10 +960,10 @@ namespace PlanetFreeze
         private static readonly Dictionary<int, ExcludeHit> excludeCache = new Dictionary<int, ExcludeHit>();
 
         /// <summary>
-        /// Names, D and N record the exclusion set and the name strings the Hit result was computed
-        /// against.
+        /// Names, DisplayName and Name record the exclusion set and the name strings the Hit result
+        /// was computed against.
         /// </summary>
-        private sealed class ExcludeHit { public HashSet<string> Names; public string D, N; public bool Hit; }
+        private sealed class ExcludeHit { public HashSet<string> Names; public string DisplayName, Name; public bool Hit; }
 
         /// <summary>
         /// Parses FreezeExclude (separated by ',' ';' or line breaks) into ids and normalized names.
@@ -1015,19 +1014,19 @@ namespace PlanetFreeze
             if (ids.Count == 0 && names.Count == 0) return false;
             if (ids.Contains(p.id)) return true;
             if (names.Count == 0) return false;
-            string d = null, n = null;
+            string displayName = null, name = null;
             // Name reads that throw count as null.
-            try { d = p.displayName; } catch { }
-            try { n = p.name; } catch { }
+            try { displayName = p.displayName; } catch { }
+            try { name = p.name; } catch { }
             ExcludeHit hit;
             // A cached result is reused only for the same names set and the very same name string
             // instances. A new SetExclude or a rename therefore forces a fresh check.
             if (excludeCache.TryGetValue(p.id, out hit) && hit.Names == names
-                && object.ReferenceEquals(hit.D, d) && object.ReferenceEquals(hit.N, n))
+                && object.ReferenceEquals(hit.DisplayName, displayName) && object.ReferenceEquals(hit.Name, name))
                 return hit.Hit;
-            bool ex = names.Contains(NormName(d)) || names.Contains(NormName(n));
-            excludeCache[p.id] = new ExcludeHit { Names = names, D = d, N = n, Hit = ex };
-            return ex;
+            bool excluded = names.Contains(NormName(displayName)) || names.Contains(NormName(name));
+            excludeCache[p.id] = new ExcludeHit { Names = names, DisplayName = displayName, Name = name, Hit = excluded };
+            return excluded;
         }
 
         /// <summary>
@@ -1264,7 +1263,7 @@ namespace PlanetFreeze
             return string.Join(", ", items.OrderByDescending(x => x.Key).Take(k).Select(x => x.Value).ToArray());
         }
 
-        public static double BigFrozenShare(List<FactoryFreezeInfo> infos, int minSorters = 10000)
+        public static double BigFrozenShare(List<FactoryFreezeInfo> infos, int minSorters = BigSorters)
         {
             long frozenTicks = 0, allTicks = 0;
             foreach (FactoryFreezeInfo info in infos)
