@@ -651,10 +651,10 @@ namespace PlanetFreeze
             foreach (int item in new List<int>(avg.ItemTotals.Keys))
                 avg.ItemTotals[item] = (long)Math.Round((double)avg.ItemTotals[item] / QuickRef.Count);
             long hash = 0;
-            foreach (WindowRecord rec in QuickRef) hash += rec.Power[4];
+            foreach (WindowRecord rec in QuickRef) hash += rec.Hash;
             // When the hash is exempt, the average takes Current's hash so the hash pair always
             // matches exactly.
-            avg.Power[4] = QuickHashExempt ? Current.Power[4] : (long)Math.Round((double)hash / QuickRef.Count);
+            avg.Power[4] = QuickHashExempt ? Current.Hash : (long)Math.Round((double)hash / QuickRef.Count);
             long rockets = 0;
             var sails = new Dictionary<int, long>();
             foreach (WindowRecord rec in QuickRef)
@@ -923,7 +923,7 @@ namespace PlanetFreeze
             long hash = 0;
             foreach (WindowRecord rec in w)
             {
-                hash += rec.Power[4];
+                hash += rec.Hash;
                 for (int i = 1; i < len; i++) avg.Prod[i] += rec.Prod[i];
             }
             avg.Power[4] = (long)Math.Round((double)hash / w.Count);
@@ -942,7 +942,7 @@ namespace PlanetFreeze
             if (!hashExempt)
             {
                 var h = new long[w.Count];
-                for (int i = 0; i < w.Count; i++) h[i] = w[i].Power[4];
+                for (int i = 0; i < w.Count; i++) h[i] = w[i].Hash;
                 series.Add(new KeyValuePair<string, long[]>("hash", h));
             }
             int len = int.MaxValue;
@@ -1007,21 +1007,17 @@ namespace PlanetFreeze
             double planetTol = planetRelTol * peak;
             var checks = new List<PairCheck>();
             foreach (int item in items)
-            {
-                int id = item;
-                checks.Add(Worst(w, r => { long v; r.ItemTotals.TryGetValue(id, out v); return v; }, absTol + planetTol, relTol, id));
-            }
+                checks.Add(Worst(w, r => { long v; r.ItemTotals.TryGetValue(item, out v); return v; }, absTol + planetTol, relTol, item));
             checks.Add(Worst(w, r => r.Hash, absTol, relTol, -1));
             var keys = new HashSet<int>();
             foreach (WindowRecord rec in w)
                 foreach (var kv in rec.LaunchTotals()) keys.Add(kv.Key);
-            foreach (int k in keys)
+            foreach (int key in keys)
             {
-                int key = k;
-                // A launch key of -2 selects rockets; any other key k selects the sails of orbit
-                // -100 - k.
+                // A launch key of RocketKey (-2) selects rockets; any other key k selects the sails
+                // of orbit -100 - k.
                 int orbit = -100 - key;
-                checks.Add(Worst(w, r => key == -2 ? r.Rockets : r.SailsTo(orbit), absTol, relTol, key));
+                checks.Add(Worst(w, r => key == WindowRecord.RocketKey ? r.Rockets : r.SailsTo(orbit), absTol, relTol, key));
             }
             // Sorted by ratio descending, so the first entry names the refusal and the first two
             // are kept for display.
@@ -1210,7 +1206,7 @@ namespace PlanetFreeze
             StatItems = statItems ?? new int[0];
             // Must precede MeasuredHash: with an exempt hash, the last window's hash times the
             // window count stands for the sum.
-            if (NewHashOnly) NumPower[4] = Recent[Recent.Count - 1].Power[4] * windows;
+            if (NewHashOnly) NumPower[4] = Recent[Recent.Count - 1].Hash * windows;
             MeasuredHash = NumPower[4];
             FreezeLaunches();
             string unused;
@@ -1464,8 +1460,8 @@ namespace PlanetFreeze
             // Pools must exist first, since pooled slots always count as touched.
             if (Pooled && PoolSlots == null) BuildPools();
             IsActiveSlot = new bool[n];
-            var aa = new List<int>();
-            var ss = new List<int>();
+            var active = new List<int>();
+            var stepped = new List<int>();
             for (int s = 0; s < n; s++)
             {
                 int m = Layout.SlotStation[s];
@@ -1478,12 +1474,12 @@ namespace PlanetFreeze
                 else touched = Layout.StoreIndex[s] == 0 && Layout.VeinCollector[m]
                     ? NumMineral[m] != 0 || AccMineral[m] != 0 : false;
                 IsActiveSlot[s] = touched;
-                if (touched) aa.Add(s);
+                if (touched) active.Add(s);
                 // Slots outside the mid regime still get their regime checked.
-                if (touched || Class[s] != SlotClass.Mid) ss.Add(s);
+                if (touched || Class[s] != SlotClass.Mid) stepped.Add(s);
             }
-            ActiveSlots = aa.ToArray();
-            StepSlots = ss.ToArray();
+            ActiveSlots = active.ToArray();
+            StepSlots = stepped.ToArray();
         }
 
         /// <summary>
@@ -1525,11 +1521,11 @@ namespace PlanetFreeze
             Array.Clear(shortI, 0, shortI.Length);
             Array.Clear(overOut, 0, overOut.Length);
             Array.Clear(overIn, 0, overIn.Length);
-            double P = 0, Pb = 0, N = 0, Ns = 0, big = 0, clz = 0, clh = 0;
-            // allEmpty stays true when no producing slot holds a positive bank; cond becomes true
-            // when a producing slot that was ever full has room now. Together they let Adapt step
-            // up.
-            bool allEmpty = true, cond = false;
+            double P = 0, Pb = 0, N = 0, Ns = 0, big = 0, catchUpOut = 0, catchUpIn = 0;
+            // allEmpty stays true when no producing slot holds a positive bank; freedRoom becomes
+            // true when a producing slot that was ever full has room now. Together they let Adapt
+            // step up.
+            bool allEmpty = true, freedRoom = false;
             TopSlot = -1;
             for (int p = 0; p < nsc; p++)
             {
@@ -1543,14 +1539,14 @@ namespace PlanetFreeze
                     if (Bank[s] > 0) allEmpty = false;
                     // count may be null only for models other than A; every use under model A
                     // reads it.
-                    if (Beta[s] > 0 && count != null && count[s] < Layout.Max[s]) cond = true;
+                    if (Beta[s] > 0 && count != null && count[s] < Layout.Max[s]) freedRoom = true;
                     if (Banked ? Bank[s] >= Cap[s] : count[s] >= Layout.Max[s])
                     {
                         Pb += e; posBI[i] += e; Throttled[s] = true; overOut[i] = true;
                         if (e > big) { big = e; TopSlot = s; }
                     }
                     else if (Opt.CatchUp && Beta[s] > 0 && count != null && count[s] < LevelAvg[s])
-                        clz += e * (Math.Min(2.0, 1.0 / Math.Max(0.000000001, 1.0 - Beta[s])) - 1);
+                        catchUpOut += e * (Math.Min(2.0, 1.0 / Math.Max(1e-9, 1.0 - Beta[s])) - 1);
                 }
                 else if (e < 0)
                 {
@@ -1565,13 +1561,13 @@ namespace PlanetFreeze
                         if (-e > big) { big = -e; TopSlot = s; }
                     }
                     else if (Opt.CatchUp && Sigma[s] > 0 && count != null && count[s] > LevelAvg[s])
-                        clh += -e * (Math.Min(2.0, 1.0 / Math.Max(0.000000001, 1.0 - Sigma[s])) - 1);
+                        catchUpIn += -e * (Math.Min(2.0, 1.0 / Math.Max(1e-9, 1.0 - Sigma[s])) - 1);
                 }
             }
             // Raise is 1 plus the larger of the producer and consumer catch-up shares, capped at
             // 2; without CatchUp it stays 1.
             Raise = Opt.CatchUp
-                ? Math.Min(2.0, Math.Max(1.0 + (P > 0 ? clz / P : 0), 1.0 + (N > 0 ? clh / N : 0)))
+                ? Math.Min(2.0, Math.Max(1.0 + (P > 0 ? catchUpOut / P : 0), 1.0 + (N > 0 ? catchUpIn / N : 0)))
                 : 1.0;
             if (model == FreezeModel.F)
             {
@@ -1580,7 +1576,7 @@ namespace PlanetFreeze
                 // AdaptStep toward 0. Free room with no producing bank raises it the same way
                 // toward AdaptCeil.
                 if (Pb > 0 || Ns > 0) { AdaptUpRun = 0; if (++AdaptDownRun >= Opt.AdaptTicks) { AdaptDownRun = 0; if (Adapt > 0) { Adapt = Math.Max(0, Adapt - Opt.AdaptStep); AdaptDownSteps++; } } }
-                else if (allEmpty && cond) { AdaptDownRun = 0; if (++AdaptUpRun >= Opt.AdaptTicks) { AdaptUpRun = 0; if (Adapt < AdaptCeil) { Adapt = Math.Min(AdaptCeil, Adapt + Opt.AdaptStep); AdaptUpSteps++; } } }
+                else if (allEmpty && freedRoom) { AdaptDownRun = 0; if (++AdaptUpRun >= Opt.AdaptTicks) { AdaptUpRun = 0; if (Adapt < AdaptCeil) { Adapt = Math.Min(AdaptCeil, Adapt + Opt.AdaptStep); AdaptUpSteps++; } } }
                 else AdaptUpRun = 0;
                 AdaptLowRun = Adapt < Opt.AdaptWakeLow - 1e-9 ? AdaptLowRun + 1 : 0;
             }
@@ -1588,7 +1584,7 @@ namespace PlanetFreeze
             // Consumers enter the base only when the measured hash was positive, so b then reads
             // as a share of all flow rather than of production.
             double T = P + (proven ? N : 0);
-            double a = 1.0; double altN = 1.0; int qb = -1;
+            double a = 1.0; double secondAlpha = 1.0; int bindingIdx = -1;
             if (model == FreezeModel.C || model == FreezeModel.D)
                 for (int it = 0; it < negI.Length; it++)
                 {
@@ -1600,12 +1596,12 @@ namespace PlanetFreeze
                     // Keeps the smallest ratio and the second smallest: item x at 0.6 and y at 0.9
                     // give Alpha 0.6 bound by x, with AlphaNotItem 0.9 for x and 0.6 for all
                     // others.
-                    if (r < a) { altN = a; a = r; qb = it; }
-                    else if (r < altN) altN = r;
+                    if (r < a) { secondAlpha = a; a = r; bindingIdx = it; }
+                    else if (r < secondAlpha) secondAlpha = r;
                 }
             Alpha = a;
-            BindingItem = qb >= 0 ? ItemIds[qb] : -1;
-            for (int it = 0; it < AlphaNotItem.Length; it++) AlphaNotItem[it] = it == qb ? altN : a;
+            BindingItem = bindingIdx >= 0 ? ItemIds[bindingIdx] : -1;
+            for (int it = 0; it < AlphaNotItem.Length; it++) AlphaNotItem[it] = it == bindingIdx ? secondAlpha : a;
             for (int p = 0; p < nsc; p++)
             {
                 int s = slots == null ? p : slots[p];
@@ -1669,14 +1665,14 @@ namespace PlanetFreeze
                 SlotFactor[s] = (long)Math.Round(f * Q);
             }
             // No throttled slot: report the deepest bank of the binding item instead.
-            if (TopSlot < 0 && qb >= 0 && Alpha < 1)
+            if (TopSlot < 0 && bindingIdx >= 0 && Alpha < 1)
             {
                 // Picks the binding item's consuming slot with the most negative bank.
                 long low = 0;
                 for (int p = 0; p < nsc; p++)
                 {
                     int s = slots == null ? p : slots[p];
-                    if (ItemIdx[s] == qb && EffNum[s] < 0 && Bank[s] < low) { low = Bank[s]; TopSlot = s; }
+                    if (ItemIdx[s] == bindingIdx && EffNum[s] < 0 && Bank[s] < low) { low = Bank[s]; TopSlot = s; }
                 }
             }
             CurP = P; CurPb = Pb; CurN = N; CurNs = Ns;
@@ -1705,7 +1701,7 @@ namespace PlanetFreeze
         {
             // Reports the biggest throttled producer behind b and, for s, the binding item or else
             // the biggest throttled consumer.
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             if (CurB > 0)
             {
                 int worst = -1;
@@ -2009,17 +2005,17 @@ namespace PlanetFreeze
         {
             // Sums EffNum per item over all slots, so a slot giving and another taking the same
             // item cancel.
-            var sumB = new Dictionary<int, double>();
+            var ratePerItem = new Dictionary<int, double>();
             if (NumCount == null || Den <= 0) return new List<KeyValuePair<int, double>>();
             for (int s = 0; s < Layout.SlotCount; s++)
             {
-                int it = Layout.ItemId[s];
-                if (it <= 0) continue;
+                int item = Layout.ItemId[s];
+                if (item <= 0) continue;
                 double old;
-                sumB.TryGetValue(it, out old);
-                sumB[it] = old + EffNum[s] * 3600.0 / Den;
+                ratePerItem.TryGetValue(item, out old);
+                ratePerItem[item] = old + EffNum[s] * 3600.0 / Den;
             }
-            var li = new List<KeyValuePair<int, double>>(sumB);
+            var li = new List<KeyValuePair<int, double>>(ratePerItem);
             li.Sort((x, y) => Math.Abs(y.Value).CompareTo(Math.Abs(x.Value)));
             if (li.Count > top) li.RemoveRange(top, li.Count - top);
             return li;
