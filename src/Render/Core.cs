@@ -15,7 +15,6 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 using HarmonyLib;
-using PlanetFreeze;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -116,10 +115,10 @@ namespace PlanetFreeze.Render
             }
             // These game methods are not patched but are copied or called by the selection code,
             // for example Gather calls Expand2x, so they are covered as well.
-            methods.Add(AccessTools.Method(typeof(StationComponent), "ShipRenderersOnTick", null, null));
-            methods.Add(AccessTools.Method(typeof(ShipRenderingData), "SetPose", null, null));
-            methods.Add(AccessTools.Method(typeof(LogisticShipRenderer), "Expand2x", null, null));
-            methods.Add(AccessTools.Method(typeof(LogisticShipRenderer), "SetCapacity", null, null));
+            methods.Add(AccessTools.Method(typeof(StationComponent), "ShipRenderersOnTick"));
+            methods.Add(AccessTools.Method(typeof(ShipRenderingData), "SetPose"));
+            methods.Add(AccessTools.Method(typeof(LogisticShipRenderer), "Expand2x"));
+            methods.Add(AccessTools.Method(typeof(LogisticShipRenderer), "SetCapacity"));
             return IlFingerprint.Of(methods.ToArray());
         }
 
@@ -131,21 +130,21 @@ namespace PlanetFreeze.Render
             // and DrawPost share a prefix.
             return new (MethodBase, string, string)[]
             {
-                (AccessTools.Method(typeof(LogisticShipRenderer), "Update", null, null), "prefix", "ShipUpdatePrefix"),
-                (AccessTools.Method(typeof(LogisticShipRenderer), "Draw", null, null), "transpiler", "ShipDrawTranspiler"),
-                (AccessTools.Method(typeof(CargoContainer), "Draw", null, null), "transpiler", "CargoDrawTranspiler"),
-                (AccessTools.Method(typeof(BeltRenderingBatch), "Draw", null, null), "transpiler", "BeltDrawTranspiler"),
-                (AccessTools.Method(typeof(PathRenderingBatch), "Draw", null, null), "transpiler", "BeltDrawTranspiler"),
-                (AccessTools.Method(typeof(LogisticDroneRenderer), "Draw", null, null), "transpiler", "DroneDrawTranspiler"),
-                (AccessTools.Method(typeof(LogisticCourierRenderer), "Draw", null, null), "transpiler", "DroneDrawTranspiler"),
-                (AccessTools.Method(typeof(FactoryModel), "DrawInstancedBatches", null, null), "prefix", "DrawBatchesPrefix"),
-                (AccessTools.Method(typeof(FactoryModel), "DrawInstancedBatches", null, null), "transpiler", "DrawBatchesTranspiler"),
-                (AccessTools.Method(typeof(DysonSphere), "GameTick", null, null), "prefix", "SphereTickPrefix"),
-                (AccessTools.Method(typeof(DysonSphere), "Export", null, null), "prefix", "SphereExportPrefix"),
-                (AccessTools.Method(typeof(DysonSwarm), "DrawModel", null, null), "prefix", "SwarmDrawPrefix"),
-                (AccessTools.Method(typeof(DysonSwarm), "DrawPost", null, null), "prefix", "SwarmDrawPrefix"),
-                (AccessTools.Method(typeof(DysonSwarm), "Dispatch_UpdateVel", null, null), "prefix", "SwarmComputePrefix"),
-                (AccessTools.Method(typeof(DysonSwarm), "Dispatch_UpdatePos", null, null), "prefix", "SwarmComputePrefix")
+                (AccessTools.Method(typeof(LogisticShipRenderer), "Update"), "prefix", "ShipUpdatePrefix"),
+                (AccessTools.Method(typeof(LogisticShipRenderer), "Draw"), "transpiler", "ShipDrawTranspiler"),
+                (AccessTools.Method(typeof(CargoContainer), "Draw"), "transpiler", "CargoDrawTranspiler"),
+                (AccessTools.Method(typeof(BeltRenderingBatch), "Draw"), "transpiler", "BeltDrawTranspiler"),
+                (AccessTools.Method(typeof(PathRenderingBatch), "Draw"), "transpiler", "BeltDrawTranspiler"),
+                (AccessTools.Method(typeof(LogisticDroneRenderer), "Draw"), "transpiler", "DroneDrawTranspiler"),
+                (AccessTools.Method(typeof(LogisticCourierRenderer), "Draw"), "transpiler", "DroneDrawTranspiler"),
+                (AccessTools.Method(typeof(FactoryModel), "DrawInstancedBatches"), "prefix", "DrawBatchesPrefix"),
+                (AccessTools.Method(typeof(FactoryModel), "DrawInstancedBatches"), "transpiler", "DrawBatchesTranspiler"),
+                (AccessTools.Method(typeof(DysonSphere), "GameTick"), "prefix", "SphereTickPrefix"),
+                (AccessTools.Method(typeof(DysonSphere), "Export"), "prefix", "SphereExportPrefix"),
+                (AccessTools.Method(typeof(DysonSwarm), "DrawModel"), "prefix", "SwarmDrawPrefix"),
+                (AccessTools.Method(typeof(DysonSwarm), "DrawPost"), "prefix", "SwarmDrawPrefix"),
+                (AccessTools.Method(typeof(DysonSwarm), "Dispatch_UpdateVel"), "prefix", "SwarmComputePrefix"),
+                (AccessTools.Method(typeof(DysonSwarm), "Dispatch_UpdatePos"), "prefix", "SwarmComputePrefix")
             };
         }
 
@@ -321,7 +320,7 @@ namespace PlanetFreeze.Render
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool SelectNear(LogisticShipRenderer __instance, ComputeBuffer ___shipsBuffer)
+        private static bool SelectNear(LogisticShipRenderer renderer, ComputeBuffer shipsBuffer)
         {
             var cam = GameCamera.main;
             if (cam == null) return true;   // nothing to measure against; draw everything
@@ -337,27 +336,27 @@ namespace PlanetFreeze.Render
                 // wider than the frustum corners.
                 var tanV = Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
                 var tanH = tanV * cam.aspect;
-                var r = GameMain.localPlanet;
+                var planet = GameMain.localPlanet;
                 // Without a loaded local planet the radius passed is 0, which turns the planet
                 // occlusion test off.
-                GatherView(__instance, t.position, t.forward, (tanV * tanV + tanH * tanH) * 2f,
-                    near2, (object)r != null && r.loaded ? r.realRadius : 0f,
+                GatherView(renderer, t.position, t.forward, (tanV * tanV + tanH * tanH) * 2f,
+                    near2, planet != null && planet.loaded ? planet.realRadius : 0f,
                     out ShipsTotal, out StationsWithShips, out ShipsMoving);
             }
             else
             {
-                Gather(__instance, cam.transform.position, near2, out ShipsTotal, out StationsWithShips);
+                Gather(renderer, cam.transform.position, near2, out ShipsTotal, out StationsWithShips);
             }
             // ShipsDrawn reflects the shipCount that Gather or GatherView left on the renderer.
-            ShipsDrawn = __instance.shipCount;
+            ShipsDrawn = renderer.shipCount;
             ShipFrames++;
 
             // what the game would have uploaded (GameUpdate passes shipCount as the length)
-            var buffer = shipsBufferRef(__instance);
+            var buffer = shipsBufferRef(renderer);
             // The length is clamped to buffer.count so the upload never exceeds the buffer's
             // element count, and nothing is uploaded when no ship was selected.
-            if (buffer != null && __instance.shipCount > 0)
-                buffer.SetData(__instance.shipsArr, 0, 0, Math.Min(__instance.shipCount, buffer.count));
+            if (buffer != null && renderer.shipCount > 0)
+                buffer.SetData(renderer.shipsArr, 0, 0, Math.Min(renderer.shipCount, buffer.count));
             // Skips the game's Update, since ships were gathered and uploaded above.
             return false;
         }
@@ -388,20 +387,20 @@ namespace PlanetFreeze.Render
                 var st = pool[i];
                 if (st == null || st.gid != i) continue;
                 var k = st.renderShipCount;
-                var arrs = st.shipRenderers;
-                if (k <= 0 || arrs == null) continue;
+                var stationShips = st.shipRenderers;
+                if (k <= 0 || stationShips == null) continue;
                 // renderShipCount is clamped to the renderer array's length before indexing.
-                if (k > arrs.Length) k = arrs.Length;
+                if (k > stationShips.Length) k = stationShips.Length;
                 stations++;
 
                 for (var s = 0; s < k; s++)
                 {
                     // A gid of 0 marks an empty ship slot, which is neither counted nor drawn.
-                    if (arrs[s].gid == 0) continue;
+                    if (stationShips[s].gid == 0) continue;
                     total++;
-                    var dx = arrs[s].pos.x - cx;
-                    var dy = arrs[s].pos.y - cy;
-                    var dz = arrs[s].pos.z - cz;
+                    var dx = stationShips[s].pos.x - cx;
+                    var dy = stationShips[s].pos.y - cy;
+                    var dz = stationShips[s].pos.z - cz;
                     // Ships beyond the limit still count toward total but are not copied.
                     if (dx * dx + dy * dy + dz * dz > maxDist2) continue;
                     // shipCount is set to n before Expand2x is called, and arr and cap are read
@@ -413,7 +412,7 @@ namespace PlanetFreeze.Render
                         arr = r.shipsArr;
                         cap = arr.Length;
                     }
-                    arr[n++] = arrs[s];
+                    arr[n++] = stationShips[s];
                 }
             }
             r.shipCount = n;
@@ -446,17 +445,17 @@ namespace PlanetFreeze.Render
 
             // Idle threshold: near distance plus the margin, e.g. 20000 + 5000 = 25000 m, so idle2
             // = 6.25e8.
-            var gw = (float)Math.Sqrt(nearDist2) + IdleSkipMargin;
-            var idle2 = gw * gw;
+            var idleDist = (float)Math.Sqrt(nearDist2) + IdleSkipMargin;
+            var idle2 = idleDist * idleDist;
             for (var i = 1; i < count; i++)
             {
                 var st = pool[i];
                 if (st == null || st.gid != i) continue;
                 var k = st.renderShipCount;
-                var arrs = st.shipRenderers;
-                if (k <= 0 || arrs == null) continue;
-                if (k > arrs.Length) k = arrs.Length;
-                stations = stations + 1;
+                var stationShips = st.shipRenderers;
+                if (k <= 0 || stationShips == null) continue;
+                if (k > stationShips.Length) k = stationShips.Length;
+                stations++;
 
                 // A station with no working ship whose first ship is far away is only counted.
                 if (st.workShipCount == 0)
@@ -464,15 +463,15 @@ namespace PlanetFreeze.Render
                     // Finds the first live ship; a station with none is skipped and adds nothing
                     // to total.
                     int first = 0;
-                    while (first < k && arrs[first].gid == 0) first++;
+                    while (first < k && stationShips[first].gid == 0) first++;
                     if (first >= k) continue;
-                    var fp = arrs[first].pos;
-                    var fx2 = fp.x - cx;
-                    var fy2 = fp.y - cy;
-                    var fz2 = fp.z - cz;
+                    var fp = stationShips[first].pos;
+                    var ox = fp.x - cx;
+                    var oy = fp.y - cy;
+                    var oz = fp.z - cz;
                     // Only that first ship's distance is checked; when it is beyond the threshold,
                     // k − first slots are added to total and the station's ships are not examined.
-                    if (fx2 * fx2 + fy2 * fy2 + fz2 * fz2 > idle2)
+                    if (ox * ox + oy * oy + oz * oz > idle2)
                     {
                         total = total + k - first;
                         IdleStationsSkipped++;
@@ -482,19 +481,19 @@ namespace PlanetFreeze.Render
 
                 for (var s = 0; s < k; s++)
                 {
-                    if (arrs[s].gid == 0) continue;
-                    total = total + 1;
-                    var pos = arrs[s].pos;
+                    if (stationShips[s].gid == 0) continue;
+                    total++;
+                    var pos = stationShips[s].pos;
                     var dx = pos.x - cx;
                     var dy = pos.y - cy;
                     var dz = pos.z - cz;
                     var dist2 = dx * dx + dy * dy + dz * dz;
                     if (!(dist2 >= 0f)) continue;   // NaN position
 
-                    var vel = arrs[s].vel;
+                    var vel = stationShips[s].vel;
                     // A ship counts as moving when anim.w is positive or its speed exceeds 0.01
                     // (squared speed above 0.0001).
-                    var moved = arrs[s].anim.w > 0f || vel.x * vel.x + vel.y * vel.y + vel.z * vel.z > 0.0001f;
+                    var moved = stationShips[s].anim.w > 0f || vel.x * vel.x + vel.y * vel.y + vel.z * vel.z > 0.0001f;
                     // Parked ships are kept only within the near distance; moving ships go on to
                     // the cone and horizon tests at any distance.
                     if (!moved && dist2 > nearDist2) continue;
@@ -531,7 +530,7 @@ namespace PlanetFreeze.Render
                         arr = r.shipsArr;
                         cap = arr.Length;
                     }
-                    arr[n++] = arrs[s];
+                    arr[n++] = stationShips[s];
                 }
             }
             r.shipCount = n;

@@ -34,14 +34,14 @@ namespace PlanetFreeze.Render
         }
 
         /// <summary>
-        /// one is indexed by a single-byte opcode, two by the byte after the 0xFE prefix; unfilled
+        /// oneByteOps is indexed by a single-byte opcode, twoByteOps by the byte after the 0xFE prefix; unfilled
         /// slots hold a default OpCode whose Name is null.
         /// </summary>
-        static OpCode[] one, two;
+        static OpCode[] oneByteOps, twoByteOps;
 
         static void Tables()
         {
-            if (one != null) return;
+            if (oneByteOps != null) return;
             var a = new OpCode?[256];
             var b = new OpCode?[256];
             foreach (var f in typeof(OpCodes).GetFields(BindingFlags.Static | BindingFlags.Public))
@@ -49,7 +49,7 @@ namespace PlanetFreeze.Render
                 if (f.FieldType != typeof(OpCode)) continue;
                 var oc = (OpCode)f.GetValue(null);
                 // A two-byte opcode's Value is its 0xFE-prefixed short, e.g. ceq is 0xFE01, so
-                // masking to the low byte files it as two[0x01].
+                // masking to the low byte files it as twoByteOps[0x01].
                 var v = (ushort)oc.Value;
                 if (oc.Size == 1) a[v] = oc;
                 else b[v & 0xFF] = oc;
@@ -61,10 +61,10 @@ namespace PlanetFreeze.Render
                 t1[i] = a[i] ?? default(OpCode);
                 t2[i] = b[i] ?? default(OpCode);
             }
-            // Both tables are filled before they are published, two before one, so the one != null
-            // check only passes once both are complete.
-            two = t2;
-            one = t1;
+            // Both tables are filled before they are published, twoByteOps before oneByteOps, so the
+            // oneByteOps != null check only passes once both are complete.
+            twoByteOps = t2;
+            oneByteOps = t1;
         }
 
         static void Add(ref ulong h, MethodBase m)
@@ -94,10 +94,9 @@ namespace PlanetFreeze.Render
             var il = body.GetILAsByteArray();
             for (int i = 0; i < il.Length;)
             {
-                OpCode oc;
                 var b0 = il[i++];
                 // A 0xFE byte is a prefix: the next byte indexes the two-byte table.
-                oc = b0 == 0xfe ? two[il[i++]] : one[b0];
+                var oc = b0 == 0xfe ? twoByteOps[il[i++]] : oneByteOps[b0];
                 if (oc.Name == null) throw new InvalidOperationException("unknown opcode 0x" + b0.ToString("X2") + " at IL_" + (i - 1).ToString("X4") + " in " + m.Name);
                 Add(ref h, oc.Name);
                 switch (oc.OperandType)
@@ -167,7 +166,7 @@ namespace PlanetFreeze.Render
                 for (int i = 0; i < ps.Length; i++) { if (i > 0) sb.Append(','); sb.Append(TypeName(ps[i].ParameterType)); }
                 sb.Append(')');
                 // The return type is part of the method's identity.
-                if (mb is MethodInfo mi2) sb.Append(':').Append(TypeName(mi2.ReturnType));
+                if (mb is MethodInfo method) sb.Append(':').Append(TypeName(method.ReturnType));
                 return sb.ToString();
             }
             // Other members, such as properties or events, fall back to their member type,
