@@ -1,11 +1,6 @@
 /*
  * Declares the factory modes Normal, Measuring, Frozen and Shadow, numbered from zero.
  */
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace PlanetFreeze
 {

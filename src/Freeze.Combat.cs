@@ -111,11 +111,11 @@ namespace PlanetFreeze
         }
 
         public static string Report() =>
-            $"combat: keep awake {(Enabled ? "on" : "off")}, hold {HoldTicks} ticks, planets held now {lockCountLocal()}; " +
+            $"combat: keep awake {(Enabled ? "on" : "off")}, hold {HoldTicks} ticks, planets held now {HeldPlanetCount()}; " +
             $"holds by turrets {HeldByTurrets}, assaults {HeldByAssault}, hit points {HeldByDamage}; " +
             $"ground-Dark-Fog checks failing {GroundBlocks}";
 
-        private static int lockCountLocal() { lock (holdLock) return holdUntil.Count; }
+        private static int HeldPlanetCount() { lock (holdLock) return holdUntil.Count; }
 
         /// <summary>
         /// Enabled is volatile. The counters below are plain fields with no synchronisation.

@@ -350,7 +350,7 @@ namespace PlanetFreeze
             if (wait)
             {
                 var spin = new SpinWait();
-                long bail = 0;
+                long waitStart = 0;
                 // Every 64 spins the clock is checked. The first check records a start time, and
                 // later checks give up after Stopwatch.Frequency / 2 timestamps, half a second,
                 // after which the chunk runs without the flag.
@@ -360,9 +360,9 @@ namespace PlanetFreeze
                     if (spin.Count % 64 == 0)
                     {
                         long now = Stopwatch.GetTimestamp();
-                        if (bail == 0)
-                            bail = now;
-                        else if (now - bail > Stopwatch.Frequency / 2)
+                        if (waitStart == 0)
+                            waitStart = now;
+                        else if (now - waitStart > Stopwatch.Frequency / 2)
                         {
                             // Give up waiting after half a second.
                             Interlocked.Increment(ref SpinTimeouts);

@@ -30,7 +30,7 @@ namespace PlanetFreeze
                 return true;
 
             StarData star = __instance.starData;
-            int index = (object)star != null ? star.index : -1;
+            int index = star != null ? star.index : -1;
             if (index < 0)
                 return true; // defensive: skip the patch, not the game
 

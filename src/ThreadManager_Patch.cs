@@ -118,7 +118,7 @@ namespace PlanetFreeze
             }
         }
 
-        private static void Test()
+        private static void WarnUnexpectedTask()
         {
             if (currentTask != EGameLogicTask.TransportOneStep_Part5 && currentTask != EGameLogicTask.DeepProfilerEvent && currentTask != EGameLogicTask.OnStationIdle)
                 Log.Warn(currentTask);
