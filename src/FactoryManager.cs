@@ -484,8 +484,8 @@ namespace PlanetFreeze
             configSerialSeen = FreezeManager.ConfigSerial;
             if (optionsChanged) buildingsEntity = int.MinValue;    // the options decide which buildings exclude
 
-            // (time + Index) % SignaturePeriod is true in exactly one tick of each 60 for any single factory, so its
-            // per-second checks are spread over the ticks by its index.
+            // (time + Index) % SignaturePeriod is true in exactly one tick of each 60 for any single
+            // factory, so its per-second checks are spread over the ticks by its index.
             var checkNow = (time + Index) % SignaturePeriod == 0;
             // The expensive building rescan is allowed only on the factory's per-second tick or
             // right after an option change.
